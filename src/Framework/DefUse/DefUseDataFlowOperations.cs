@@ -1,0 +1,6 @@
+using PHP.Core.AST;
+using PHP.ControlFlow.Framework.TypeAnalysis;
+
+namespace PHP.ControlFlow.Framework.DefUse
+{
+}
