@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using PHP.ControlFlow.Framework.Traversal;
 using PHP.ControlFlow.Framework.Utils;
 using PHP.ControlFlow.Framework.Tables;
 using PHP.ControlFlow.Framework.FlowAnalysis;

@@ -6,7 +6,6 @@ using PHP.Core.AST;
 using PHP.ControlFlow.Framework.Tables;
 using PHP.ControlFlow.Framework.Phil;
 using PHP.ControlFlow.Framework.TypeAnalysis;
-using PHP.ControlFlow.Framework.TypeAnalysis.Rules;
 using PHP.ControlFlow.Framework.Utils;
 using CfGraph = PHP.ControlFlow.Framework.ControlFlowGraph;
 
@@ -317,9 +316,9 @@ namespace PHP.ControlFlow.Analyses
             else
             {
                 var atype = a.GetExactlyOneType(
-                    RoutineContext.TypeInfoContext, onePossibility: false, forceOneObject: false);
+                    RoutineContext.TypeInfoContext, includeTypeHints: false, ignoreIncludeSubclasses: false);
                 var btype = b.GetExactlyOneType(
-                    RoutineContext.TypeInfoContext, onePossibility: false, forceOneObject: false);
+                    RoutineContext.TypeInfoContext, includeTypeHints: false, ignoreIncludeSubclasses: false);
                 if (atype == null || btype == null)
                 {
                     return ExpressionValue.NotAConstant;
@@ -350,10 +349,10 @@ namespace PHP.ControlFlow.Analyses
 				case Operations.NotEqual:
 					return !object.Equals(leftVal, rightVal);
                 case Operations.Identical:
-                    return AreIdentical(leftType, rightType);
+                    return object.Equals(leftVal, rightVal) ? AreIdentical(leftType, rightType) : false;
                 case Operations.NotIdentical:
                     {
-                        var result = AreIdentical(leftType, rightType);
+                        var result = object.Equals(leftVal, rightVal) ? AreIdentical(leftType, rightType) : false;
                         // Only a definite boolean is negated; NotAConstant is passed through
                         // unchanged.
                         if (result is bool)

@@ -106,7 +106,7 @@ namespace PHP.ControlFlow.Analyses
 
         public override RoutineContext.AddedData Reanalyze(BasicBlock block, int lastStmtToAnalyzeIndex, Statement additionalStatement, RoutineContext context, ITypeTables typeTables)
         {
-            var addedDat = context.AddStatements(additionalStatement);
+            var addedDat = context.AddStatements(new[] { additionalStatement });
             var typeAnalysis = new FlowGraphTypeAnalysis(context, typeTables, typeAnalysisSettings);
             PhilVisitor.Preprocess(additionalStatement, context);
             typeAnalysis.AddStatementAndAnalyze<TypesDataFlow>(block, lastStmtToAnalyzeIndex, additionalStatement);

@@ -42,7 +42,7 @@ namespace PHP.ControlFlow.Analyses
         {
             // The statement is registered in the context and preprocessed before type analysis so
             // that analysis can see its variables.
-            var addedDat = context.AddStatements(additionalStatement);
+            var addedDat = context.AddStatements(new[] { additionalStatement });
             PhilVisitor.Preprocess(additionalStatement, context);
             var typeAnalysis = GetTypeAnalysis(context, typeTables);
             // Only statements up to lastStmtToAnalyzeIndex in the block are taken into account

@@ -6,6 +6,7 @@ using System.IO;
 using System.Diagnostics.CodeAnalysis;
 using PHP.Core;
 using PHP.Core.AST;
+using PHP.Core.Text;
 using PHP.ControlFlow.Framework.AST;
 using PHP.ControlFlow.Analyses;
 using PHP.ControlFlow.Framework.FlowAnalysis;
@@ -157,6 +158,7 @@ namespace PHP.ControlFlow.Framework
             // Returns the number of blocks not reachable from start. After reordering, these
             // blocks sit at the end of the list, so they are taken off from the back.
             int deadBlocksNum = this.PostOrderNodes();
+            bool removedBlocks = deadBlocksNum > 0;
                 
             //because we structured this such that unreachable blocks come after exit
             //when taking blocks in the reverse post order
@@ -176,7 +178,7 @@ namespace PHP.ControlFlow.Framework
                 deadBlocksNum--;
             }
 
-            return deadBlocksNum > 0;
+            return removedBlocks;
         }
 
         private int PostOrderNodes()
@@ -221,18 +223,19 @@ namespace PHP.ControlFlow.Framework
             for (int i = 0; i < blocks.Count; i++)
             {
                 // Block text may span several lines. Newlines are escaped so each Graphviz label
-                // stays on one line.
-                sb.AppendFormat("\t{0} [label=\"{1}\"]\n", i, blocks[i].ToString(sourceUnit).Replace("\n", "\\n"));
+                // stays on one line, and quotes so that they do not end the label.
+                sb.AppendFormat("\t{0} [label=\"{1}\"]\n", i, blocks[i].ToString(sourceUnit).Replace("\"", "\\\"").Replace("\n", "\\n"));
             }
 
             for (int source = 0; source < blocks.Count; source++)
             {
-                foreach (var edge in blocks[source].Next)
+                // Dead edges are left out: their targets may have been removed as dead code.
+                foreach (var edge in blocks[source].Next.Where(e => !e.IsDeadEdge))
                 {
                     string label = "";
                     if(edge.HasBranchExpression)
                     {
-                        label = String.Format("label=\"{0}{1}\"", edge.Negation? "NOT ": "", edge.BranchExpression.GetSource(sourceUnit));
+                        label = String.Format("label=\"{0}{1}\"", edge.Negation? "NOT ": "", edge.BranchExpression.GetSource(sourceUnit).Replace("\"", "\\\""));
                     }
 
                     // Edge ends are written as list positions. IndexOf is a linear search for each
@@ -371,8 +374,8 @@ namespace PHP.ControlFlow.Framework
                     current.AddNext(exit);
                 }
 
-                // Drops a trailing empty block that has at most one predecessor. Its edge to exit
-                // goes away with it.
+                // Drops a trailing empty block that has at most one predecessor, which then flows
+                // to exit directly.
                 if (!IsPinned(current) && current != graph.start && !current.Statements.Any() && current.Previous.Count <= 1)
                 {
                     RemoveNodeFromGraph(current);
@@ -484,6 +487,8 @@ namespace PHP.ControlFlow.Framework
                 if(defaultCaseBlock != null) casesToProcess--;
 
                 current = switchInput;
+                // Without any case test, the input goes straight to the default body or out.
+                if (casesToProcess == 0) current.AddNext(defaultCaseBlock ?? switchExit);
                 for (int index = 0; index < x.SwitchItems.Length; index++)
                 {
                     // Case tests follow the order of the items. The default item is skipped
@@ -678,7 +683,7 @@ namespace PHP.ControlFlow.Framework
                 // before the condition is checked again. Otherwise continue goes straight to the
                 // condition.
                 BasicBlock continueBlock = condBlock;
-                if (actionList != null)
+                if (actionList != null && actionList.Any())
                 {
                     continueBlock = BasicBlock.Create(graph);
                 }
@@ -1065,7 +1070,7 @@ namespace PHP.ControlFlow.Framework
             private void RemoveCurrentIfPossible()
             {
                 // Only an unpinned empty block with at most one successor is removed. Removing it
-                // also drops its edges.
+                // links its predecessors to that successor.
                 if (!current.Statements.Any() && current.Next.Count() <= 1 && !IsPinned(current))
                 {
                     RemoveNodeFromGraph(current);
@@ -1127,6 +1132,11 @@ namespace PHP.ControlFlow.Framework
 
             private void RemoveNodeFromGraph(BasicBlock node)
             {
+                // Predecessors are first linked to the successors, each new edge keeping the
+                // predecessor edge's condition, so paths through the removed (empty) block remain.
+                foreach (var p in node.Previous)
+                    foreach (var n in node.Next)
+                        p.Source.AddNext(p.Negation ? ControlFlowEdge.WithNegatedExpression(p.Source, n.Target, p.BranchExpression) : new ControlFlowEdge(p.Source, n.Target, p.BranchExpression));
                 node.DisconnectFromGraph();
                 // Edges are detached before the block leaves the list, so no remaining block keeps
                 // an edge to it.

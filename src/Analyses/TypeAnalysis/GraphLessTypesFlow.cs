@@ -10,7 +10,7 @@ namespace PHP.ControlFlow.Analyses.TypeAnalysis
     /// Types per variable with copy-on-write: copies share the original's array until either side
     /// writes.
     /// </summary>
-    public class GraphLessTypesFlow : IGraphLessDataFlow<GraphLessTypesFlow>, ITypesDataFlow
+    public class GraphLessTypesFlow : IGraphLessDataFlow<GraphLessTypesFlow>, ITypesDataFlow, IDataFlow<GraphLessTypesFlow>, IDisposable
     {
         ExTypeInfo[] data;
         DataPool<ExTypeInfo[]> dataPool;
@@ -21,6 +21,17 @@ namespace PHP.ControlFlow.Analyses.TypeAnalysis
         /// True while data is still shared with another flow and must not be written or pooled.
         /// </summary>
         bool isCopy;
+
+        /// <summary>
+        /// Creates an original flow with its own pools; every slot starts at the default
+        /// ExTypeInfo value, as after Clear.
+        /// </summary>
+        public GraphLessTypesFlow(int varsCount)
+            : this(new DataPool<BitVector>(() => new BitVector(varsCount)))
+        {
+            dataPool = new DataPool<ExTypeInfo[]>(() => new ExTypeInfo[varsCount]);
+            data = dataPool.GetInstance();
+        }
 
         private GraphLessTypesFlow(DataPool<BitVector> flagsPool)
         {
@@ -113,8 +124,10 @@ namespace PHP.ControlFlow.Analyses.TypeAnalysis
 
         public void Dispose()
         {
-            // A copy never owned its array; the original returns it to the pool.
+            // A copy never owned its array; the original returns it to the pool once the copies
+            // still sharing it have taken their own.
             if (isCopy) return;
+            FireBeforeChange();
             dataPool.PoolInstance(data);
             flagsPool.PoolInstance(used);
             flagsPool.PoolInstance(changed);

@@ -17,7 +17,7 @@ namespace PHP.ControlFlow.Analyses.TypeAnalysis
         /// <summary>
         /// Gets <see cref="ExTypeInfo"/> of a variable with the specified index.
         /// </summary>
-        ExTypeInfo GetTypeInfo(int varIdx, bool lValueCtx);
+        ExTypeInfo GetTypeInfo(int varIdx, bool lValueCtx = false);
 
         /// <summary>
         /// Comment it the same way as Clear below: both reset the flow. Only Clear is documented as

@@ -120,7 +120,7 @@ namespace PHP.ControlFlow.Analyses.TypeAnalysis
 
         protected override void VisitArrayEx(ArrayEx x)
         {
-            SetTypeInfo(x, PhpTypeCode.Array);
+            SetTypeInfo(x, PhpTypeCode.PhpArray);
         }
 
         protected override void VisitUnaryEx(UnaryEx x)

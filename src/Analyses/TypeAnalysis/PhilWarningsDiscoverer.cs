@@ -75,10 +75,10 @@ namespace PHP.ControlFlow.Analyses.TypeAnalysis
                 case Operations.BitOr:
                 case Operations.BitXor:
                 case Operations.BitAnd:
-                    if (CheckTypeMismatch(PhpTypeCode.Long, left.GetTypeInfo()))
-                        ReportWarning(AnalysisWarnings.TypeMismatch, binaryExpressionElement.Span, left.Span, ToString(left.GetTypeInfo()), PhpTypeCode.Long.ToUserString());
-                    if (CheckTypeMismatch(PhpTypeCode.Long, right.GetTypeInfo()))
-                        ReportWarning(AnalysisWarnings.TypeMismatch, binaryExpressionElement.Span, right.Span, ToString(right.GetTypeInfo()), PhpTypeCode.Long.ToUserString());
+                    if (CheckTypeMismatch(PhpTypeCode.Integer, left.GetTypeInfo()))
+                        ReportWarning(AnalysisWarnings.TypeMismatch, binaryExpressionElement.Span, left.Span, ToString(left.GetTypeInfo()), PhpTypeCode.Integer.ToUserString());
+                    if (CheckTypeMismatch(PhpTypeCode.Integer, right.GetTypeInfo()))
+                        ReportWarning(AnalysisWarnings.TypeMismatch, binaryExpressionElement.Span, right.Span, ToString(right.GetTypeInfo()), PhpTypeCode.Integer.ToUserString());
                     break;
                 // Addition gives a warning if either side may be a string, because string
                 // concatenation uses a different operator.
@@ -338,7 +338,7 @@ namespace PHP.ControlFlow.Analyses.TypeAnalysis
         {
             // An array index is expected to be long or string. For example, a double index gives a
             // warning.
-            var expType = ExTypeInfo.GetTypeInfo(PhpTypeCode.Long).AddTypeCode(PhpTypeCode.String);
+            var expType = ExTypeInfo.GetTypeInfo(PhpTypeCode.Integer).AddTypeCode(PhpTypeCode.String);
             if (idx != null && CheckTypeMismatch(expType, idx.GetTypeInfo()))
                 ReportWarning(AnalysisWarnings.ArrayIndexMustBeStringOrInteger, idx.Span, idx.Span, ToString(idx.GetTypeInfo()));
         }

@@ -23,7 +23,7 @@ namespace PHP.ControlFlow.Analyses.TypeAnalysis
                 case Operations.BoolCast:
                     // Boolean results also carry LongInt, matching the comparison results in
                     // GetOperationResultType.
-                    return ExTypeInfo.GetTypeInfo(PhpTypeCode.Boolean, PhpTypeCode.LongInt);
+                    return ExTypeInfo.GetTypeInfo(PhpTypeCode.True, PhpTypeCode.False, PhpTypeCode.LongInt);
 
                 // Integer casts
                 case Operations.Int8Cast:
@@ -53,12 +53,12 @@ namespace PHP.ControlFlow.Analyses.TypeAnalysis
                     // type.
                     return ExTypeInfo.AnyType;
                 case Operations.ArrayCast:
-                    return ExTypeInfo.GetTypeInfo(PhpTypeCode.Array);
+                    return ExTypeInfo.GetTypeInfo(PhpTypeCode.PhpArray);
                 case Operations.UnsetCast:
                     return ExTypeInfo.AnyType;
 
                 case Operations.LogicNegation:
-                    return ExTypeInfo.GetTypeInfo(PhpTypeCode.Boolean, PhpTypeCode.LongInt);
+                    return ExTypeInfo.GetTypeInfo(PhpTypeCode.True, PhpTypeCode.False, PhpTypeCode.LongInt);
 
                 // The operand's type is passed through unchanged, so a string operand yields a
                 // string result here.
@@ -89,7 +89,7 @@ namespace PHP.ControlFlow.Analyses.TypeAnalysis
                 case Operations.LogicNegation:
                     // With implicit conversions off, only boolean or LongInt operands are
                     // expected.
-                    return implicitBoolConversions ? ExTypeInfo.AnyType : ExTypeInfo.GetTypeInfo(PhpTypeCode.Boolean, PhpTypeCode.LongInt);
+                    return implicitBoolConversions ? ExTypeInfo.AnyType : ExTypeInfo.GetTypeInfo(PhpTypeCode.True, PhpTypeCode.False, PhpTypeCode.LongInt);
 
                 case Operations.BitNegation:
                     return ExTypeInfo.GetTypeInfo(PhpTypeCode.Integer);
@@ -125,7 +125,7 @@ namespace PHP.ControlFlow.Analyses.TypeAnalysis
                 case Operations.GreaterThan:
                 case Operations.LessThanOrEqual:
                 case Operations.GreaterThanOrEqual:
-                    return ExTypeInfo.GetTypeInfo(PhpTypeCode.Boolean, PhpTypeCode.LongInt);
+                    return ExTypeInfo.GetTypeInfo(PhpTypeCode.True, PhpTypeCode.False, PhpTypeCode.LongInt);
 
                 case Operations.Concat:
                     return ExTypeInfo.GetTypeInfo(PhpTypeCode.String);

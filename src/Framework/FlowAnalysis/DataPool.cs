@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using PHP.Core;
+using PHP.ControlFlow.Framework.Utils;
 
 namespace PHP.ControlFlow.Framework.FlowAnalysis
 {

@@ -83,9 +83,14 @@ namespace PHP.ControlFlow.Framework.FlowAnalysis
         public override void VisitJumpStmt(JumpStmt x)
         {
             // A return leaves the function, so it contributes no flow to any enclosing loop or
-            // switch.
+            // switch. Its value is still evaluated and the return handed to the analysis.
             if (x.Type == JumpStmt.Types.Return)
+            {
+                if (x.Expression != null)
+                    x.Expression.VisitMe(this);
+                base.VisitJumpStmt(x);
                 return;
+            }
 
             int levels = 1;
             var iconst = x.Expression as IntLiteral;
@@ -138,13 +143,73 @@ namespace PHP.ControlFlow.Framework.FlowAnalysis
                 // The last branch's result is not merged in the loop below; it stays as
                 // CurrentDataFlow and the other branches are merged into it.
                 branches.Add(CurrentDataFlow);
-                CurrentDataFlow = cond;
+                if (i < x.Conditions.Count - 1)
+                    CurrentDataFlow = cond;
             }
 
             for (int i = 0; i < branches.Count - 1; i++)
             {
                 dataFlowOperations.Merge(CurrentDataFlow, branches[i]);
                 branches[i].Dispose();
+            }
+        }
+
+        /// <summary>
+        /// Visits the conditions, the body and then the actions of a loop in passes. Each pass starts
+        /// from the flow entering the loop merged with the flows that came back from the earlier
+        /// passes. Passes stop when no variable read in a pass was changed by it, when the start flow
+        /// no longer grows, or after <see cref="Threshold"/> passes. The flow after the loop merges,
+        /// from the last pass, the flow where the conditions fail, the flow coming back and the
+        /// breaks; a loop with no condition is left only by its breaks.
+        /// </summary>
+        private void VisitLoop(LangElement loop, Statement body, IList<Expression> condExprs, IList<Expression> actionExprs)
+        {
+            TDataFlow inputFlow = CurrentDataFlow;
+            TDataFlow startFlow = inputFlow;
+            for (int pass = 1; ; pass++)
+            {
+                var block = new BlockStructure<TDataFlow>(startFlow);
+                nestedBlocks.Add(block);
+
+                CurrentDataFlow = startFlow.CreateCopy();
+                CurrentDataFlow.ResetHasChanges();
+                foreach (var e in condExprs)
+                    e.VisitMe(this);
+                TDataFlow condFailedFlow = CurrentDataFlow.CreateCopy();
+
+                body.VisitMe(this);
+
+                // A continue goes on to the actions, like the end of the body.
+                if (block.HasSourceDataFlows)
+                    foreach (var flow in block.SourceDataFlows)
+                        dataFlowOperations.Merge(CurrentDataFlow, flow);
+                foreach (var e in actionExprs)
+                    e.VisitMe(this);
+
+                nestedBlocks.RemoveAt(nestedBlocks.Count - 1);
+
+                TDataFlow backFlow = CurrentDataFlow;
+                TDataFlow nextStartFlow = startFlow.CreateCopy();
+                dataFlowOperations.Merge(nextStartFlow, backFlow);
+
+                if (!backFlow.HasChanges || pass == Threshold || dataFlowOperations.AreEqual(nextStartFlow, startFlow))
+                {
+                    TDataFlow exitFlow = emptyDataFlow.CreateCopy();
+                    if (condExprs.Count > 0)
+                    {
+                        dataFlowOperations.Merge(exitFlow, condFailedFlow);
+                        dataFlowOperations.Merge(exitFlow, backFlow);
+                    }
+                    if (block.HasSinkDataFlows)
+                        foreach (var flow in block.SinkDataFlows)
+                            dataFlowOperations.Merge(exitFlow, flow);
+                    // Reads and writes made before the loop still count for an enclosing loop.
+                    exitFlow.MergeChangesFrom(inputFlow);
+                    CurrentDataFlow = exitFlow;
+                    return;
+                }
+
+                startFlow = nextStartFlow;
             }
         }
     }

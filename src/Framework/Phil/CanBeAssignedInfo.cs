@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using PHP.ControlFlow.Framework.Analyses.TypeAnalysis;
-using PHP.ControlFlow.Framework.Analyses.PointsTo;
 using PHP.ControlFlow.Framework.PointsTo;
 using PHP.ControlFlow.Framework.TypeAnalysis;
 using PHP.Core.AST;

@@ -39,7 +39,7 @@ namespace PHP.ControlFlow.Framework.Phil
                 ExTypeInfo.GetTypeInfo(PhpTypeCode.String, PhpTypeCode.Integer));
 
             ForeachValidFunction = RoutineTypesInfo.Create(RoutineDecl.NoSideEffectsUnknownRoutineDecl,
-                ExTypeInfo.GetTypeInfo(PhpTypeCode.Boolean, PhpTypeCode.Bool));
+                ExTypeInfo.GetTypeInfo(PhpTypeCode.True, PhpTypeCode.False));
 
             // These three share one instance, so its result type is unknown.
             ForeachRewindFunction = RoutineTypesInfo.NoSideEffectsUknownRoutineTypesInfo;
@@ -50,11 +50,11 @@ namespace PHP.ControlFlow.Framework.Phil
                 ExTypeInfo.GetTypeInfo(PhpTypeCode.String));
 
             InstanceOfFunction = RoutineTypesInfo.Create(RoutineDecl.NoSideEffectsUnknownRoutineDecl,
-                ExTypeInfo.GetTypeInfo(PhpTypeCode.Boolean, PhpTypeCode.Bool),
+                ExTypeInfo.GetTypeInfo(PhpTypeCode.True, PhpTypeCode.False),
                 new[] { ExTypeInfo.GetTypeInfo(PhpTypeCode.Object) });
 
             IsSetFunction = RoutineTypesInfo.Create(RoutineDecl.NoSideEffectsUnknownRoutineDecl,
-                ExTypeInfo.GetTypeInfo(PhpTypeCode.Boolean, PhpTypeCode.Bool));
+                ExTypeInfo.GetTypeInfo(PhpTypeCode.True, PhpTypeCode.False));
 
             StringLiteralDereferenceFunction = RoutineTypesInfo.Create(RoutineDecl.NoSideEffectsUnknownRoutineDecl,
                 ExTypeInfo.GetTypeInfo(PhpTypeCode.String),
@@ -67,7 +67,7 @@ namespace PHP.ControlFlow.Framework.Phil
             EmptyFunction = IsSetFunction;
 
             IsTypeXFunction = RoutineTypesInfo.Create(RoutineDecl.NoSideEffectsUnknownRoutineDecl,
-                ExTypeInfo.GetTypeInfo(PhpTypeCode.Boolean, PhpTypeCode.Bool));
+                ExTypeInfo.GetTypeInfo(PhpTypeCode.True, PhpTypeCode.False));
 
             // Maps the names of type-test functions to the type each one checks for. The keys are
             // QualifiedName values, so lookups depend on how QualifiedName defines equality.
@@ -75,13 +75,13 @@ namespace PHP.ControlFlow.Framework.Phil
             {
                 { new QualifiedName(new Name("is_string")), ExTypeInfo.GetTypeInfo(PhpTypeCode.String) },
                 { new QualifiedName(new Name("is_int")), ExTypeInfo.GetTypeInfo(PhpTypeCode.Integer) },
-                { new QualifiedName(new Name("is_array")), ExTypeInfo.GetTypeInfo(PhpTypeCode.Array) },
+                { new QualifiedName(new Name("is_array")), ExTypeInfo.GetTypeInfo(PhpTypeCode.PhpArray) },
                 { new QualifiedName(new Name("is_numeric")), ExTypeInfo.GetTypeInfo(PhpTypeCode.String)
                                                                        .AddTypeCode(PhpTypeCode.Integer)
                                                                        .AddTypeCode(PhpTypeCode.Double) },
                 { new QualifiedName(new Name("is_float")), ExTypeInfo.GetTypeInfo(PhpTypeCode.Double) },
-                { new QualifiedName(new Name("is_bool")), ExTypeInfo.GetTypeInfo(PhpTypeCode.Boolean, PhpTypeCode.Bool) },
-                { new QualifiedName(new Name("is_null")), ExTypeInfo.GetTypeInfo(PhpTypeCode.Unset) }
+                { new QualifiedName(new Name("is_bool")), ExTypeInfo.GetTypeInfo(PhpTypeCode.True, PhpTypeCode.False) },
+                { new QualifiedName(new Name("is_null")), ExTypeInfo.GetTypeInfo(PhpTypeCode.Null) }
             };
         }
     }

@@ -111,13 +111,13 @@ namespace PHP.ControlFlow.Framework.Phil {
                     itemUse = itemUse.Array as ItemUse;
                     while (itemUse != null)
                     {
-                        itemUse.SetVarUseContext(new VarUseContext(VarUseContextType.ArrayItemUseLValue));
+                        itemUse.SetVarUseContext(new VarUseContext(VarUseContextType.ArrayLValue));
                         currentVarUseCandidate = itemUse.Array;
                         itemUse = itemUse.Array as ItemUse;
                     }
                     if (currentVarUseCandidate is VarLikeConstructUse)
                     {
-                        ((VarLikeConstructUse)currentVarUseCandidate).SetVarUseContext(new VarUseContext(VarUseContextType.ArrayItemUseLValue));
+                        ((VarLikeConstructUse)currentVarUseCandidate).SetVarUseContext(new VarUseContext(VarUseContextType.ArrayLValue));
                     }
                 }
 
@@ -195,7 +195,7 @@ namespace PHP.ControlFlow.Framework.Phil {
             {
                 if (x.Foreach.KeyVariable != null)
                 {
-                    x.Foreach.KeyVariable.Variable.SetVarUseContext(new VarUseContext(VarUseContextType.KeyVariableForeach));
+                    x.Foreach.KeyVariable.Variable.SetVarUseContext(new VarUseContext(VarUseContextType.LValue | VarUseContextType.ForeachKey));
                     x.Foreach.KeyVariable.Variable.VisitMe(this);
                 }
                 if (x.Foreach.ValueVariable.List != null)
@@ -204,7 +204,7 @@ namespace PHP.ControlFlow.Framework.Phil {
                 }
                 else
                 {
-                    x.Foreach.ValueVariable.Variable.SetVarUseContext(new VarUseContext(VarUseContextType.ValueVariableForeach));
+                    x.Foreach.ValueVariable.Variable.SetVarUseContext(new VarUseContext(VarUseContextType.LValue | VarUseContextType.ForeachVariable));
                     x.Foreach.ValueVariable.Variable.VisitMe(this);
                 }
                 this.AnnotateWithIntrinsicFuncActualParameter(x.Foreach.Enumeree);
@@ -278,8 +278,8 @@ namespace PHP.ControlFlow.Framework.Phil {
                 VarLikeConstructUse varUse = e as VarLikeConstructUse;
                 if (varUse != null)
                 {
-                    varUse.SetVarUseContext(new VarUseContext(VarUseContextType.LValue |
-                            VarUseContextType.ActualParameterOfhasIntrinsicCallee));
+                    varUse.SetVarUseContext(new VarUseContext(VarUseContextType.ActualParameter |
+                            VarUseContextType.IntrinsicFuncActualParameter));
                 }
             }
         }

@@ -104,7 +104,7 @@ namespace PHP.ControlFlow.Framework.Phil {
         /// </summary>
         public ExTypeInfo GetExpectedTypeInfo(StatementContext ctx)
         {
-            return ExTypeInfo.GetTypeInfo(PHP.ControlFlow.Framework.TypeAnalysis.PhpTypeCode.Array);
+            return ExTypeInfo.GetTypeInfo(PHP.ControlFlow.Framework.TypeAnalysis.PhpTypeCode.PhpArray);
         }
 
         /// <summary>

@@ -7,8 +7,6 @@ using PHP.ControlFlow.Framework.Tables;
 using PHP.ControlFlow.Framework.TypeAnalysis;
 using PHP.ControlFlow.Framework.Utils;
 using PHP.ControlFlow.Framework.AST;
-using PHP.ControlFlow.Framework.Diagnostics;
-using PHP.ControlFlow.Framework.Graphs;
 
 namespace PHP.ControlFlow.Framework.Phil
 {

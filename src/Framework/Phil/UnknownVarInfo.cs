@@ -6,10 +6,6 @@ using PHP.ControlFlow.Framework.Tables;
 using PHP.Core.AST;
 using PHP.ControlFlow.Framework.TypeAnalysis;
 using PHP.ControlFlow.Analyses;
-using PHP.ControlFlow.Framework.ControlFlow;
-using PHP.ControlFlow.Framework.ControlFlow.Attributes;
-using PHP.ControlFlow.Framework.ControlFlow.Attributes.Commands;
-using PHP.ControlFlow.Framework.Graphs;
 using PHP.ControlFlow.Analyses.TypeAnalysis;
 
 namespace PHP.ControlFlow.Framework.Phil
@@ -564,7 +560,7 @@ namespace PHP.ControlFlow.Framework.Phil
 			// string.
 			if (!arrType.IsOfType(PhpTypeCode.String))
 			{
-				var t = ExTypeInfo.GetTypeInfo(PhpTypeCode.Array);
+				var t = ExTypeInfo.GetTypeInfo(PhpTypeCode.PhpArray);
 				ArrayRoot.HandleAssignment(null, t, ctx, isRefAssignment);
 			}
 		}
@@ -581,7 +577,7 @@ namespace PHP.ControlFlow.Framework.Phil
 				|| arrInfo.HasTypeCode(PhpTypeCode.String))
 				return;
 
-			var passedType = ExTypeInfo.GetTypeInfo(PhpTypeCode.Array);
+			var passedType = ExTypeInfo.GetTypeInfo(PhpTypeCode.PhpArray);
 			// Otherwise the root is recorded as an array, mirroring the item write done by the
 			// callee.
 			ArrayRoot.HandleAssignment(null, passedType, ctx, false);

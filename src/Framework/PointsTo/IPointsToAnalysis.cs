@@ -2,8 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using PHP.ControlFlow.Framework.FlowAnalysis;
 using PHP.Core.AST;
-using PHP.ControlFlow.Framework.Analyses.StructureAnalysis;
-using PHP.ControlFlow.Framework.Analyses.TypeAnalysis;
 using PHP.Core;
 using PHP.ControlFlow.Framework.Tables;
 using PHP.ControlFlow.Framework.PointsTo;

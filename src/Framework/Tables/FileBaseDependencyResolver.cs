@@ -4,7 +4,6 @@ using PHP.ControlFlow.Framework.TypeAnalysis;
 using PHP.ControlFlow.Framework.Utils;
 using PHP.Core;
 using PHP.Core.AST;
-using PHP.Core.PHPDocBlock;
 
 namespace PHP.ControlFlow.Framework.Tables
 {
@@ -110,7 +109,7 @@ namespace PHP.ControlFlow.Framework.Tables
 				ExTypeInfoData expectedType = ExTypeInfoData.AnyType;
 				if (this.settings.InitFieldTypeInfos && fdlFound.PHPDoc != null)
 				{
-					var tag = fdlFound.PHPDoc.GetElement<TypeVarDescTag>();
+					var tag = fdlFound.PHPDoc.GetElement<PHPDocBlock.TypeVarDescTag>();
 					if (tag != null)
 					{
 						var ctx2 = new PHPDocContext(

@@ -31,7 +31,7 @@ namespace PHP.ControlFlow.Framework.Tables
             public CodeTablesSettings CodeTablesSettings { get; set; }
         }
 
-        private class VarsAndTypesVisitor : HierarchicalVisitorNoDecl
+        internal class VarsAndTypesVisitor : HierarchicalVisitorNoDecl
         {
             public HashSet<VariableName> AllVariables { get; set; }
             public IList<VariableName> LocalVars { get; set; }
@@ -578,7 +578,7 @@ namespace PHP.ControlFlow.Framework.Tables
             ITypeTables typeTables, PHPDocContext phpDocCtx = null, PHPDocBlock phpdoc = null,
             TypeRef thisVariableType = null)
         {
-            MeasureTime.StartStopwatch("RoutineContext.Create", name: routineDecl.Name.Value);
+            MeasureTime.StartStopwatch("RoutineContext.Create", context: routineDecl.Name.Value);
 
             // Process the body and phpdoc annotations for the extra type information
             VarsAndTypesVisitor visitor = new VarsAndTypesVisitor();
@@ -710,7 +710,7 @@ namespace PHP.ControlFlow.Framework.Tables
                 context.RoutineTypesInfo = new RoutineTypesInfo(tableOfTypes, routineDecl, methodReturnType, parameterTypes.ToArray(), thisType);
 
                 context.TraceInfo(routineDecl.IsGlobalCode ? "global code" : routineDecl.Name.Value);
-                MeasureTime.StopStopwatch("RoutineContext.Create", name: routineDecl.Name.Value);
+                MeasureTime.StopStopwatch("RoutineContext.Create", context: routineDecl.Name.Value);
                 return context;
             }
         }

@@ -37,8 +37,8 @@ namespace PHP.ControlFlow.Framework.TypeAnalysis
 
             StringBuilder sb = new StringBuilder();
 
-            // When both False and True are present, neither is printed. For example, {String,
-            // False, True} gives "String".
+            // When both False and True are present, they are printed once as "Boolean". For
+            // example, {String, False, True} gives "String|Boolean".
             bool hasBoth = info.HasTypeCode(PhpTypeCode.False) && info.HasTypeCode(PhpTypeCode.True);
 
             bool first = true;
@@ -46,11 +46,11 @@ namespace PHP.ControlFlow.Framework.TypeAnalysis
             {
                 // Object is never listed by code. Specific objects appear as class names below.
                 if (t == PhpTypeCode.Object) continue;
-                if ((hasBoth && (t == PhpTypeCode.False || t == PhpTypeCode.True))) continue;
+                if (hasBoth && t == PhpTypeCode.True) continue;
 
                 if (!first)
                     sb.Append('|');
-                sb.Append(t.ToUserString());
+                sb.Append(hasBoth && t == PhpTypeCode.False ? "Boolean" : t.ToUserString());
 
                 first = false;
             }

@@ -21,6 +21,14 @@ namespace PHP.ControlFlow.Framework.Utils
 			return list.Count == 0;
 		}
 
+		/// <summary>
+		/// Removes the last item, which needs no shifting of the others.
+		/// </summary>
+		public static void RemoveLast<T>(this IList<T> list)
+		{
+			list.RemoveAt(list.Count - 1);
+		}
+
 		public static bool None<T>(this IEnumerable<T> enumeration)
 		{
 			// Reads at most one element, so it is cheap on lazy or endless sequences.

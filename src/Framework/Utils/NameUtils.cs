@@ -55,7 +55,7 @@ namespace PHP.ControlFlow.Framework.Utils
             return GetQualifiedName(type.Name, type.Namespace);
         }
 
-        public static QualifiedName GetQualifiedName(Name name, NamespaceDecl namespaceDecl)
+        public static QualifiedName GetQualifiedName(this Name name, NamespaceDecl namespaceDecl)
         {
             if (namespaceDecl == null)
                 return new QualifiedName(name, EmptyNames, true);
