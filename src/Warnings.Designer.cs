@@ -174,7 +174,7 @@ namespace PHP.ControlFlow {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Variable [{0}] contains value of incorrect type - was [{2}], expected [{3}].
+        ///   Looks up a localized string similar to Variable [{0}] contains value of incorrect type - was [{2}], expected [{1}].
         /// </summary>
         internal static string TypeMismatch {
             get {

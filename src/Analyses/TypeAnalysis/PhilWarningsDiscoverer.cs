@@ -76,9 +76,9 @@ namespace PHP.ControlFlow.Analyses.TypeAnalysis
                 case Operations.BitXor:
                 case Operations.BitAnd:
                     if (CheckTypeMismatch(PhpTypeCode.Integer, left.GetTypeInfo()))
-                        ReportWarning(AnalysisWarnings.TypeMismatch, binaryExpressionElement.Span, left.Span, ToString(left.GetTypeInfo()), PhpTypeCode.Integer.ToUserString());
+                        ReportWarning(AnalysisWarnings.TypeMismatch, binaryExpressionElement.Span, left.Span, PhpTypeCode.Integer.ToUserString(), ToString(left.GetTypeInfo()));
                     if (CheckTypeMismatch(PhpTypeCode.Integer, right.GetTypeInfo()))
-                        ReportWarning(AnalysisWarnings.TypeMismatch, binaryExpressionElement.Span, right.Span, ToString(right.GetTypeInfo()), PhpTypeCode.Integer.ToUserString());
+                        ReportWarning(AnalysisWarnings.TypeMismatch, binaryExpressionElement.Span, right.Span, PhpTypeCode.Integer.ToUserString(), ToString(right.GetTypeInfo()));
                     break;
                 // Addition gives a warning if either side may be a string, because string
                 // concatenation uses a different operator.
@@ -178,7 +178,7 @@ namespace PHP.ControlFlow.Analyses.TypeAnalysis
             // Fewer arguments than mandatory parameters gives one warning for the whole call.
             // Extra arguments are not reported.
             if (parameters.Count < routineRef.RoutineTypesInfo.MandatoryParametersCount)
-                ReportWarning(AnalysisWarnings.MissingMandatoryParameters, funcCall.Span, name);
+                ReportWarning(AnalysisWarnings.MissingMandatoryParameters, funcCall.Span, name, parameters.Count + 1);
 
             for (int i = 0; i < parameters.Count; i++)
             {
@@ -191,7 +191,7 @@ namespace PHP.ControlFlow.Analyses.TypeAnalysis
 
                 if (CheckTypeMismatch(expectedType, type))
                 {
-                    ReportWarning(AnalysisWarnings.FunctionParameterTypeMismatch, p.Span, name, ToString(expectedType), i + 1, ToString(type));
+                    ReportWarning(AnalysisWarnings.FunctionParameterTypeMismatch, p.Span, i + 1, name, ToString(type), ToString(expectedType));
                 }
 
                 // A by-reference parameter needs an argument that is syntactically referenceable
@@ -267,7 +267,7 @@ namespace PHP.ControlFlow.Analyses.TypeAnalysis
             {
                 if (CheckTypeMismatch(RoutineContext.RoutineTypesInfo.ReturnTypeHint, type))
                 {
-                    ReportWarning(AnalysisWarnings.ReturnTypeMismatch, x.Expression.Span, ToString(RoutineContext.RoutineTypesInfo.ReturnTypeHint), x.Expression.Span, ToString(type));
+                    ReportWarning(AnalysisWarnings.ReturnTypeMismatch, x.Expression.Span, RoutineContext.RoutineTypesInfo.RoutineDecl.Name.Value, ToString(type), ToString(RoutineContext.RoutineTypesInfo.ReturnTypeHint));
                 }
             }
         }
@@ -332,7 +332,7 @@ namespace PHP.ControlFlow.Analyses.TypeAnalysis
                 return;
 
             if (type.IsNotOfType(PhpTypeCode.PhpArray, true) && type.IsNotOfType(PhpTypeCode.String, true))
-                ReportWarning(warning, position, position);
+                ReportWarning(warning, position, position, ToString(type));
         }
         private void CheckIndex(Expression idx)
         {
