@@ -57,7 +57,7 @@ namespace PHP.ControlFlow {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to The array index must be string or integer, not [{0}].
+        ///   Looks up a localized string similar to The array index must be string or integer, not [{1}].
         /// </summary>
         internal static string ArrayIndexMustBeStringOrInteger {
             get {
@@ -165,7 +165,7 @@ namespace PHP.ControlFlow {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Unsupported operation att scalar types, cannot retrieve array index on type [{0}].
+        ///   Looks up a localized string similar to Unsupported operation att scalar types, cannot retrieve array index on type [{1}].
         /// </summary>
         internal static string ScalarWithArraySubscript {
             get {

@@ -57,6 +57,16 @@ namespace PHP.ControlFlow.Analyses
 
         #region PHIL visitor
 
+        /// <summary>
+        /// A constant (true, false, null or a declared one) gives its value here already, so that
+        /// assignments of it propagate; the expression evaluator runs only afterwards.
+        /// </summary>
+        protected override void VisitConstantUse(Expression astElement, IConstantTypeInfo constantInfo)
+        {
+            if (constantInfo != null)
+                astElement.SetValue(constantInfo.Value);
+        }
+
         protected internal override void VisitAssignment(PhilAssignment x)
         {
             // Assignments to a list are handled by VisitListEx, so they are skipped here.

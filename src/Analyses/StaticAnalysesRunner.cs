@@ -72,9 +72,9 @@ namespace PHP.ControlFlow.Analyses
                 ReturnTypeChecker.Check(ctx, warningAnalysisSettings, warningSink);
             }
 
-            // A missing exit with blocks present means the routine cannot finish normally, for
-            // example an endless loop.
-            if (ctx.FlowGraph.Exit == null && !ctx.IsGlobalCode && ctx.FlowGraph.Blocks.Any())
+            // A missing exit, or one removed as dead code, with blocks present means the routine
+            // cannot finish normally, for example an endless loop.
+            if ((ctx.FlowGraph.Exit == null || ctx.FlowGraph.Exit.IsDeadCode) && !ctx.IsGlobalCode && ctx.FlowGraph.Blocks.Any())
             {
                 warningSink.Report(new Warning(AnalysisWarnings.NoExitPoint,
                     ctx.RoutineTypesInfo.RoutineDecl, ctx.RoutinePosition));

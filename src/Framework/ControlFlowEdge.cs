@@ -90,11 +90,16 @@ namespace PHP.ControlFlow.Framework
             public bool HasSideEffects { get; private set; }
 
             /// <summary>
-            /// Every kind of call (functions, methods, static methods) comes here.
+            /// Every kind of call (functions, methods, static methods) comes here. Only the type
+            /// tests that branches narrow by (is_string() and the like) change nothing themselves.
             /// </summary>
             public override void VisitFunctionCall(FunctionCall x)
             {
-                HasSideEffects = true;
+                var call = x as DirectFcnCall;
+                if (call != null && call.IsMemberOf == null && Phil.IntrinsicFunctions.TypeIntrinsic.ContainsKey(call.QualifiedName))
+                    base.VisitFunctionCall(x);
+                else
+                    HasSideEffects = true;
             }
 
             public override void VisitNewEx(NewEx x)

@@ -139,11 +139,11 @@ namespace PHP.ControlFlow.Framework
             {
                 foreach (var e in block.Next)
                 {
-                    // An edge is dead when its branch condition has a known constant value that
-                    // equals the edge's Negation flag. For example, a condition that is always
-                    // true makes the negated (else) edge dead. A value that is unknown or not a
-                    // bool never matches.
-                    if (e.HasBranchExpression && Object.Equals(ExpressionValue.GetValue(e.BranchExpression), e.Negation))
+                    // An edge is dead when its branch condition has a known constant value whose
+                    // truth equals the edge's Negation flag. For example, a condition that is
+                    // always true makes the negated (else) edge dead. An unknown value never
+                    // matches.
+                    if (e.HasBranchExpression && Object.Equals(IsTrue(ExpressionValue.GetValue(e.BranchExpression)), e.Negation))
                     {
                         // Clears the cached ordering so that the PostOrderNodes call below
                         // recomputes it and counts the blocks that are now unreachable.
@@ -179,6 +179,17 @@ namespace PHP.ControlFlow.Framework
             }
 
             return removedBlocks;
+        }
+
+        /// <summary>
+        /// The truth of a constant number or string as PHP converts it: 0, 0.0, "" and "0" are
+        /// false. Other values (null and NotAConstant among them) are returned as they are.
+        /// </summary>
+        private static object IsTrue(object value)
+        {
+            if (value is string) return (string)value != "" && (string)value != "0";
+            if (value is int || value is long || value is double) return Convert.ToDouble(value) != 0;
+            return value;
         }
 
         private int PostOrderNodes()

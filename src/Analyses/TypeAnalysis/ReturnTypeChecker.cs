@@ -22,14 +22,15 @@ namespace PHP.ControlFlow.Analyses.TypeAnalysis
             var allowEmpty = settings.AssumeEmptyReturnReturnsDefaultValue && !tp.IsObject ||
                 settings.AssumeEmptyReturnReturnsNull && tp.IsObject;
 
-            // If the exit block itself ends the routine, every path has returned.
-            if (cfg.Exit.EndsWithReturnOrExit(allowEmpty)) return;
+            // Without an exit no path returns (NoExitPoint tells that); if the exit block itself
+            // ends the routine, every path has returned.
+            if (cfg.Exit == null || cfg.Exit.EndsWithReturnOrExit(allowEmpty)) return;
 
             // One warning per routine is enough, so the loop stops at the first predecessor that
-            // does not return.
+            // does not return. Dead edges and blocks removed as dead code are no paths.
             foreach (var e in cfg.Exit.Previous)
             {
-                if (!e.Source.EndsWithReturnOrExit(allowEmpty))
+                if (!e.IsDeadEdge && !e.Source.IsDeadCode && !e.Source.EndsWithReturnOrExit(allowEmpty))
                 {
                     warningSink.Report(new Warning(AnalysisWarnings.NotAllPathsReturnForNonVoidFunction, 
                         ctx.RoutineTypesInfo.RoutineDecl, ctx.RoutinePosition, ctx.RoutineTypesInfo.RoutineDecl.Name, tp.ToUserString(ctx.TypeInfoContext)));

@@ -82,6 +82,12 @@ namespace PHP.ControlFlow.Framework.FlowAnalysis
     {
         TDataFlow dataFlow;
         IAnalysis<TNode, TDataFlow> analysis;
+        /// <summary>
+        /// The start node and a copy of its initial flow, which a loop back to the start must not
+        /// lose.
+        /// </summary>
+        TNode startNode;
+        TDataFlow startFlow;
 
         public WorklistAlgorithm(IAnalysis<TNode, TDataFlow> analysis)
             : base(analysis, analysis.DataFlowOperations)
@@ -106,6 +112,8 @@ namespace PHP.ControlFlow.Framework.FlowAnalysis
             // produces one.
             graph.StartNode.DataFlow = DataFlowProvider.GetStartNodeInitialFlow();
             graph.StartNode.Visited = true;
+            startNode = graph.StartNode;
+            startFlow = DataFlowProvider.GetStartNodeInitialFlow();
         }
 
         public sealed override void CleanDataFlows(IGraph<TNode> graph)
@@ -127,6 +135,14 @@ namespace PHP.ControlFlow.Framework.FlowAnalysis
                 // If no predecessor has a flow yet, the node is not transferred. Its successors
                 // are still queued and it gets an empty flow, so later visits count it as changed.
                 hasDataFlow = MergeDataFlows(current.Previous);
+                // A start node that a loop leads back to (a do-while at the very start) also
+                // takes its initial flow.
+                if (ReferenceEquals(current, startNode))
+                {
+                    if (hasDataFlow) DataFlowOperations.Merge(dataFlow, startFlow);
+                    else DataFlowOperations.Copy(dataFlow, startFlow);
+                    hasDataFlow = true;
+                }
                 if (!hasDataFlow)
                 {
                     EnqueueChildren(worklist, current);

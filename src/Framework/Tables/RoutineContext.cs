@@ -197,10 +197,9 @@ namespace PHP.ControlFlow.Framework.Tables
         }
 
         /// <summary>
-        /// Static variables start immediately after the parameters. This uses
-        /// MandatoryParametersCount as the count of parameters.
+        /// Static variables start immediately after the parameters, optional ones included.
         /// </summary>
-        private ushort StaticVariablesIndexStart => (ushort)RoutineTypesInfo.MandatoryParametersCount;
+        private ushort StaticVariablesIndexStart => (ushort)RoutineTypesInfo.Signature.FormalParams.Length;
 
         public Span RoutinePosition { get; private set; }
 
@@ -376,8 +375,8 @@ namespace PHP.ControlFlow.Framework.Tables
 
         public bool IsParameter(int varIdx)
         {
-            // Parameters occupy indexes 0 up to MandatoryParametersCount - 1.
-            return varIdx < RoutineTypesInfo.MandatoryParametersCount;
+            // Parameters occupy indexes 0 up to the count of formal parameters - 1.
+            return varIdx < StaticVariablesIndexStart;
         }
 
         public bool IsStatic(int varIdx)
@@ -399,7 +398,7 @@ namespace PHP.ControlFlow.Framework.Tables
 
         public URange GetParameters()
         {
-            return new URange(0, (ushort)RoutineTypesInfo.MandatoryParametersCount);
+            return new URange(0, StaticVariablesIndexStart);
         }
 
         public URange GetLocals()

@@ -384,7 +384,7 @@ namespace PHP.ControlFlow.Framework.TypeAnalysis
 
         public bool IsSuperset(ExTypeInfo exTypeInfo, TypeInfoContext ctx, ITypeTables tables)
         {
-            return MayBeTypeMismatch(exTypeInfo, ctx, tables);
+            return !MayBeTypeMismatch(exTypeInfo, ctx, tables);
         }
 
         public ExTypeInfo MakeTypeHint()

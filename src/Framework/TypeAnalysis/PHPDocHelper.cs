@@ -133,10 +133,10 @@ namespace PHP.ControlFlow.Framework.TypeAnalysis
                     if (types == null)
                         types = new HashSet<TypeRef>();
 
-                    var qname = typeName.GetQName(ctx.CurrentNamespace);
-                    // Names go through the current namespace, then aliases, then the existence
-                    // check, so "Foo" in namespace A becomes A\Foo before GuessQName may shorten
-                    // it.
+                    var qname = typeName.GetQName(null);
+                    // A relative name goes through the aliases, else into the current namespace,
+                    // then the existence check, so "Foo" in namespace A becomes A\Foo unless Foo
+                    // is a use alias.
                     qname = QualifiedName.TranslateAlias(qname, ctx.Aliases, ctx.CurrentNamespace);
                     qname = qname.GuessQName(ctx.CurrentNamespace, ctx.TypeExists);
                     types.Add(new DirectTypeRef(default(Span), qname, TypeRef.EmptyList));

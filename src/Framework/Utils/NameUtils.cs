@@ -39,7 +39,8 @@ namespace PHP.ControlFlow.Framework.Utils
                 return new QualifiedName(newQNames, true, true);
             }
 
-            return new QualifiedName(value.Split('\\'), true, true);
+            // Without a namespace a relative name stays relative, so use aliases can still apply.
+            return new QualifiedName(value.Split('\\'), true, false);
         }
 
         public static QualifiedName? GetName(this NamespaceDecl ns)
