@@ -25,7 +25,7 @@ namespace PHP.ControlFlow.Tests
             Assert.False(graph.RemoveDeadCode());
             Assert.Equal(
                 "digraph flow {\n\t node[shape=box]\n\t graph[rankdir=\"TB\", concentrate=true];\n\t edge[headport=n, tailport=s];\n" +
-                "\t0 [label=\"$a\"]\n\t1 [label=\"$b = \\\"x\\\";\\necho $b;\"]\n\t2 [label=\"$b = 2;\"]\n\t3 [label=\"echo $b;\"]\n" +
+                "\t0 [label=\"$a\"]\n\t1 [label=\"$b = \\\"x\\\"\\necho $b;\"]\n\t2 [label=\"$b = 2\"]\n\t3 [label=\"echo $b;\"]\n" +
                 "\t0 -> 1 [label=\"$a\"]\n\t0 -> 2 [label=\"NOT $a\"]\n\t1 -> 3 []\n\t2 -> 3 []\n}\n",
                 graph.GetDotGraph(php.Unit).Replace("\r\n", "\n"));
         }
@@ -52,7 +52,7 @@ namespace PHP.ControlFlow.Tests
             // loops
             yield return Case("<?php $i = 0; while ($i) { $i++; } echo $i;",
                 p => new Statement[] { p.Stmt(p.Set(p.V("i"), p.I(0))), p.While(p.V("i"), p.Block(p.Stmt(p.Inc(p.V("i"))))), p.Echo(p.V("i")) },
-                "$i = 0; -> $i, $i -> $i++ [$i], $i -> echo $i; [NOT $i], $i++ -> $i");
+                "$i = 0 -> $i, $i -> $i++ [$i], $i -> echo $i; [NOT $i], $i++ -> $i");
             yield return Case("<?php do { if ($a) continue; echo 1; } while ($b); echo 7;", p =>
             {
                 var a = p.V("a"); var c = Jump(p, "continue", JumpStmt.Types.Continue);
@@ -64,12 +64,12 @@ namespace PHP.ControlFlow.Tests
                 var init = p.Set(p.V("i"), p.I(0)); var cond = p.Bin(Operations.LessThan, p.V("i"), p.I(9)); var action = p.Inc(p.V("i"));
                 var body = p.Block(p.If(p.V("i"), Jump(p, "continue", JumpStmt.Types.Continue)), p.Echo(p.V("i")));
                 return new Statement[] { For(init, cond, action, body), p.Echo(p.I(7)) };
-            }, "$i = 0; -> $i < 9;, $i < 9; -> $i [$i < 9;], $i < 9; -> echo 7; [NOT $i < 9;], $i -> echo $i; [NOT $i], $i -> $i++ [$i], echo $i; -> $i++, $i++ -> $i < 9;");
+            }, "$i = 0 -> $i < 9, $i < 9 -> $i [$i < 9], $i < 9 -> echo 7; [NOT $i < 9], $i -> echo $i; [NOT $i], $i -> $i++ [$i], echo $i; -> $i++, $i++ -> $i < 9");
             yield return Case("<?php for ($i = 0; $i < 9; ) { echo $i; } echo 7;", p =>
             {
                 var init = p.Set(p.V("i"), p.I(0)); var cond = p.Bin(Operations.LessThan, p.V("i"), p.I(9));
                 return new Statement[] { For(init, cond, null, p.Block(p.Echo(p.V("i")))), p.Echo(p.I(7)) };
-            }, "$i = 0; -> $i < 9;, $i < 9; -> echo $i; [$i < 9;], $i < 9; -> echo 7; [NOT $i < 9;], echo $i; -> $i < 9;");
+            }, "$i = 0 -> $i < 9, $i < 9 -> echo $i; [$i < 9], $i < 9 -> echo 7; [NOT $i < 9], echo $i; -> $i < 9");
             yield return Case("<?php for (;;) { echo 1; break; } echo 7;",
                 p => new Statement[] { For(null, null, null, p.Block(p.Echo(p.I(1)), Jump(p, "break", JumpStmt.Types.Break))), p.Echo(p.I(7)) },
                 "#0 -> #1, #1 -> echo 1;, echo 1; -> echo 7;", "#4");
@@ -185,7 +185,7 @@ namespace PHP.ControlFlow.Tests
                 var init = p.Stmt(p.Set(p.V("i"), p.I(0))); var i = p.V("i");
                 var body = p.Block(p.If(p.V("a"), p.Block(p.Stmt(p.Set(p.V("b"), p.I(1)))), p.Block(p.Stmt(p.Set(p.V("b"), p.I(2))))), p.Stmt(p.Inc(p.V("i"))));
                 return new Statement[] { init, p.While(i, body), p.Echo(p.V("b")) };
-            }), "$i = 0;: $i = 0; {}, $i: $i = 0; {$i}, $a: $i {$i}, $b = 1;: $a {$i++}, $b = 2;: $a {$i++}, $i++: $a {$i}, echo $b;: $i {}" };
+            }), "$i = 0: $i = 0 {}, $i: $i = 0 {$i}, $a: $i {$i}, $b = 1: $a {$i++}, $b = 2: $a {$i++}, $i++: $a {$i}, echo $b;: $i {}" };
             // a removed dead block no longer counts as a predecessor of the join
             yield return new object[] { "<?php if ($a) { echo 1; } if (false) { echo 2; } echo 7;", (Func<Php, Statement[]>)(p =>
                 new Statement[] { p.If(p.V("a"), p.Block(p.Echo(p.I(1)))), p.If(p.B(false), p.Block(p.Echo(p.I(2)))), p.Echo(p.I(7)) }),

@@ -23,7 +23,7 @@ namespace PHP.ControlFlow.Tests
                 php.Stmt(php.Set(php.V("b"), php.I(1))),
                 php.If(php.V("a"), php.Block(php.Stmt(php.Set(php.V("b"), php.I(2))))),
                 ret = php.Return(php.V("b")));
-            Assert.Equal(new[] { "$b = 1;", "$b = 2;" }, Reaching(php, f, ret, "b"));
+            Assert.Equal(new[] { "$b = 1", "$b = 2" }, Reaching(php, f, ret, "b"));
             Assert.Equal(new[] { "$a" }, Reaching(php, f, ret, "a"));
         }
 
@@ -36,14 +36,14 @@ namespace PHP.ControlFlow.Tests
                 var cond = p.Bin(Operations.LessThan, p.V("i"), p.V("n"));
                 var step = p.Stmt(p.Set(p.V("i"), p.Bin(Operations.Add, p.V("i"), p.I(1))));
                 return Tuple.Create(p.Function("g", new[] { n }, init, p.While(cond, p.Block(step)), p.Return(p.V("i"))), (LangElement)cond);
-            }, "i", "$i = $i + 1;", "$i = 0;");
+            }, "i", "$i = $i + 1", "$i = 0");
             // a do-while at the start leads back to the start block, which still gets the parameter
             yield return Case("<?php function d($a) { do { $a = $a - 1; } while ($a); return $a; }", p =>
             {
                 var a = p.P("a"); var set = p.Set(p.V("a"), p.Bin(Operations.Sub, p.V("a"), p.I(1)));
                 var body = p.Block(p.Stmt(set)); var cond = p.V("a");
                 return Tuple.Create(p.Function("d", new[] { a }, new WhileStmt(default(Span), WhileStmt.Type.Do, cond, body), p.Return(p.V("a"))), (LangElement)set);
-            }, "a", "$a", "$a = $a - 1;");
+            }, "a", "$a", "$a = $a - 1");
             // redefinition kills the parameter and the earlier assignment on every path
             yield return Case("<?php function h($a) { $a = 1; if ($a) { $a = 2; } else { $a = 3; } return $a; }", p =>
             {
@@ -51,7 +51,7 @@ namespace PHP.ControlFlow.Tests
                 var ifs = p.If(c, p.Block(p.Stmt(p.Set(p.V("a"), p.I(2)))), p.Block(p.Stmt(p.Set(p.V("a"), p.I(3)))));
                 var ret = p.Return(p.V("a"));
                 return Tuple.Create(p.Function("h", new[] { a }, s1, ifs, ret), (LangElement)ret);
-            }, "a", "$a = 2;", "$a = 3;");
+            }, "a", "$a = 2", "$a = 3");
             // an assignment that may not run (right operand of &&) kills nothing
             yield return Case("<?php function k($c) { $a = 1; $c && $a = 2; if ($c) { echo 1; } return $a; }", p =>
             {
@@ -59,7 +59,7 @@ namespace PHP.ControlFlow.Tests
                 var s2 = p.Stmt(p.Bin(Operations.And, p.V("c"), p.Set(p.V("a"), p.I(2))));
                 var ifs = p.If(p.V("c"), p.Block(p.Echo(p.I(1)))); var ret = p.Return(p.V("a"));
                 return Tuple.Create(p.Function("k", new[] { c }, s1, s2, ifs, ret), (LangElement)ret);
-            }, "a", "$a = 1;", "$a = 2;");
+            }, "a", "$a = 1", "$a = 2");
         }
 
         [Theory]

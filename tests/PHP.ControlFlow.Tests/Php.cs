@@ -34,14 +34,19 @@ namespace PHP.ControlFlow.Tests
             return new Span(at, text.Length);
         }
 
-        /// <summary>From <paramref name="keyword"/> before <paramref name="first"/> to the end of <paramref name="last"/> (and its ';').</summary>
-        public Span Around(string keyword, LangElement first, LangElement last)
+        /// <summary>From <paramref name="keyword"/> before <paramref name="first"/> to the end of <paramref name="last"/>.</summary>
+        public Span Over(string keyword, LangElement first, LangElement last)
         {
             int start = keyword == null ? first.Span.Start : Code.LastIndexOf(keyword, first.Span.Start, StringComparison.Ordinal);
-            int end = last.Span.Start + last.Span.Length;
-            if (end < Code.Length && Code[end] == ';') end++;
-            else if (end < Code.Length && Code[end] == ')') end++;
-            return new Span(start, end - start);
+            return new Span(start, last.Span.Start + last.Span.Length - start);
+        }
+
+        /// <summary>A statement: <see cref="Over"/> and the ';' or ')' that closes it.</summary>
+        public Span Around(string keyword, LangElement first, LangElement last)
+        {
+            var span = Over(keyword, first, last);
+            int end = span.Start + span.Length;
+            return end < Code.Length && (Code[end] == ';' || Code[end] == ')') ? new Span(span.Start, span.Length + 1) : span;
         }
 
         /// <summary>From <paramref name="start"/> to the brace that closes the first '{' after it.</summary>
@@ -74,14 +79,14 @@ namespace PHP.ControlFlow.Tests
         public NullLiteral Null() { return new NullLiteral(Find("null")); }
         public GlobalConstUse Const(string name) { return new GlobalConstUse(Find(name), new QualifiedName(new Name(name))); }
 
-        public ValueAssignEx Set(VariableUse l, Expression r) { return new ValueAssignEx(Around(null, l, r), Operations.AssignValue, l, r); }
-        public ValueAssignEx Set(Operations op, VariableUse l, Expression r) { return new ValueAssignEx(Around(null, l, r), op, l, r); }
-        public RefAssignEx Ref(VariableUse l, Expression r) { return new RefAssignEx(Around(null, l, r), l, r); }
-        public BinaryEx Bin(Operations op, Expression l, Expression r) { return new BinaryEx(Around(null, l, r), op, l, r); }
-        public UnaryEx Unary(Operations op, string sign, Expression e) { return new UnaryEx(Around(sign, e, e), op, e); }
+        public ValueAssignEx Set(VariableUse l, Expression r) { return new ValueAssignEx(Over(null, l, r), Operations.AssignValue, l, r); }
+        public ValueAssignEx Set(Operations op, VariableUse l, Expression r) { return new ValueAssignEx(Over(null, l, r), op, l, r); }
+        public RefAssignEx Ref(VariableUse l, Expression r) { return new RefAssignEx(Over(null, l, r), l, r); }
+        public BinaryEx Bin(Operations op, Expression l, Expression r) { return new BinaryEx(Over(null, l, r), op, l, r); }
+        public UnaryEx Unary(Operations op, string sign, Expression e) { return new UnaryEx(Over(sign, e, e), op, e); }
         public IncDecEx Inc(VariableUse v) { return new IncDecEx(new Span(v.Span.Start, v.Span.Length + 2), true, true, v); }
-        public ConcatEx Concat(params Expression[] parts) { return new ConcatEx(Around(null, parts[0], parts[parts.Length - 1]), parts.ToList()); }
-        public InstanceOfEx InstanceOf(Expression e, string cls) { var t = Type(cls); return new InstanceOfEx(Around(null, e, t), e, t); }
+        public ConcatEx Concat(params Expression[] parts) { return new ConcatEx(Over(null, parts[0], parts[parts.Length - 1]), parts.ToList()); }
+        public InstanceOfEx InstanceOf(Expression e, string cls) { var t = Type(cls); return new InstanceOfEx(Over(null, e, t), e, t); }
         public DirectTypeRef Type(string cls) { return new DirectTypeRef(Find(cls), Name(cls), new List<TypeRef>()); }
 
         public DirectFcnCall Call(string name, params Expression[] args)

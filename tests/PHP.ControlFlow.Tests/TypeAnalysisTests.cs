@@ -135,7 +135,7 @@ namespace PHP.ControlFlow.Tests
             // after $w = $y + 2; (index 2), whose own warning does not overlap the added statement
             var data = driver.Reanalyze(new RoutineDecl(f, null), ctx.FlowGraph.Blocks.First(b => b.Statements.Count > 0), 2, added, ctx);
             Assert.Equal(new[] { "String", "Integer" }, new[] { T(y, ctx), T(x, ctx) });
-            Assert.Equal(staticDriver ? new[] { "AddingStrings: $y + $x;" } : new string[0], warnings.Select(w => w.WarningType + ": " + php.Unit.GetSourceCode(w.Span)));
+            Assert.Equal(staticDriver ? new[] { "AddingStrings: $y + $x" } : new string[0], warnings.Select(w => w.WarningType + ": " + php.Unit.GetSourceCode(w.Span)));
             Assert.Equal(vars + 1, ctx.VarsCount);
             data.RemoveAddedData();
             Assert.Equal(vars, ctx.VarsCount);
