@@ -47,6 +47,13 @@ namespace PHP.ControlFlow.Tests
             return new ItemUse(new Span(array.Span.Start, p.Find("]").Start + 1 - array.Span.Start), array, index);
         }
 
+        private static ListEx ListOf(Php p, params Expression[] items)
+        {
+            int start = items[0].Span.Start - "list(".Length;
+            var five = p.I(5);
+            return new ListEx(new Span(start, five.Span.Start + 1 - start), new List<Expression>(items), five);
+        }
+
         private static ArrayEx EmptyArray(Php p) { return new ArrayEx(p.Find("array()"), new List<Item>()); }
 
         private static object[] Case(string code, Func<Php, Statement[]> build, params string[] expected)
@@ -124,6 +131,9 @@ namespace PHP.ControlFlow.Tests
                 "ArrayIndexMustBeStringOrInteger '1.5': The array index must be string or integer, not [Double].",
                 "CannotUseScalarAsArray '$b': Variable [$b] of type [Integer] cannot be used as array.",
                 "ScalarWithArraySubscript '$c': Unsupported operation att scalar types, cannot retrieve array index on type [Integer].");
+            yield return Case("<?php function f() { list($a, $b) = 5; return $a . $b; }", p => new Statement[] { p.Function("f", None,
+                p.Stmt(ListOf(p, p.V("a"), p.V("b"))), p.Return(p.Concat(p.V("a"), p.V("b")))) },
+                "ListExWithoutArrayAsRValue 'list($a, $b) = 5': Using list(...) on a value of type [Integer] as the right hand operand: possible logic error.");
             yield return Case("<?php function g(&$a) { $a = 1; } function f() { g(1); }", p => new Statement[] {
                 p.Function("g", new[] { p.P("a", byRef: true) }, p.Stmt(p.Set(p.V("a"), p.I(1)))), p.Function("f", None, p.Stmt(p.Call("g", p.I(1)))) },
                 "CannotBePassedAsReference '1': Parameter [1] of [g] must be passed in a variable as it is marked as passed by reference.");

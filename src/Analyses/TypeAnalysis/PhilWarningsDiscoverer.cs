@@ -153,6 +153,10 @@ namespace PHP.ControlFlow.Analyses.TypeAnalysis
 
             if (CheckTypeMismatch(expectedType, type))
             {
+                // list(...) takes its items from an array: any other right side has its own warning.
+                if (lvalueInfo is ListExInfo)
+                    ReportWarning(AnalysisWarnings.ListExWithoutArrayAsRValue, assignElement.Span, ToString(type));
+                else
                 ReportWarning(AnalysisWarnings.TypeMismatch, lvalue.Span, lvalue.Span, ToString(expectedType), ToString(type));
             }
         }
