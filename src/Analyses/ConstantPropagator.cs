@@ -75,13 +75,13 @@ namespace PHP.ControlFlow.Analyses
             }
 
             VarLikeConstructInfo lValueInfo = GetVarLikeConstructInfo( x.LValue);
-            var value = ExpressionValue.GetValue(x.RValue);
-            HandleValueAssignment(lValueInfo, value);
-
             IncDecEx incDecEx = x.AssignExpression as IncDecEx;
             // For a post-increment or post-decrement, the expression's own value is the old value,
-            // not the assigned one. So it is not recorded. Pre-forms and plain assignments yield
-            // the new value.
+            // not the assigned one. So the new value is not known here and is not recorded.
+            // Pre-forms and plain assignments yield the new value.
+            var value = incDecEx != null && incDecEx.Post ? ExpressionValue.NotAConstant : ExpressionValue.GetValue(x.RValue);
+            HandleValueAssignment(lValueInfo, value);
+
             if (incDecEx == null || incDecEx.Post == false) {
                 ExpressionValue.SetValue(x.AssignExpression, value);    
             }

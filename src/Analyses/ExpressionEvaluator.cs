@@ -272,7 +272,9 @@ namespace PHP.ControlFlow.Analyses
             var rightInfo = right.GetTypeInfo();
             
             var value = GetValue(operation, leftVal, rightVal, leftInfo, rightInfo);
-            x.SetValue(value);
+            // A post increment or decrement yields the variable's old value.
+            var incDecEx = x as IncDecEx;
+            x.SetValue(incDecEx != null && incDecEx.Post ? leftVal : value);
 		}
 
 		private object DoOp<T>(object leftVal, object rightVal, Func<T, T, object> op)

@@ -524,13 +524,17 @@ namespace PHP.ControlFlow.Framework
         }
 
         /// <summary>
-        /// The try body is walked before the catch blocks, which come in declaration order.
+        /// The try body is walked before the catch blocks, which come in declaration order, and
+        /// the finally block comes last. A try may have no catch blocks.
         /// </summary>
         public override void VisitTryStmt(TryStmt x)
         {
             VisitStatementList(x.Statements);
-            foreach (var c in x.Catches)
-                c.VisitMe(this);
+            if (x.Catches != null)
+                foreach (var c in x.Catches)
+                    c.VisitMe(this);
+            if (x.FinallyItem != null)
+                VisitStatementList(x.FinallyItem.Statements);
         }
 
         public override void VisitUnaryEx(UnaryEx x)

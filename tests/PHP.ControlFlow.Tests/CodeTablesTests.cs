@@ -82,6 +82,7 @@ namespace PHP.ControlFlow.Tests
         [InlineData("get?d", "getId")]
         [InlineData("*get*", "forget getAge getId getName")]   // '*' spans namespaces too
         [InlineData("A\\B\\*", "getName")]
+        [InlineData("a\\b\\GET*", "getName")]   // case is ignored, as PHP does for these names
         [InlineData("get", "")]      // the whole name must match
         [InlineData("g.tId", "")]    // '.' stands for itself
         public void WildcardMatchesWholeQualifiedNames(string wildcard, string expected)

@@ -143,6 +143,38 @@ namespace PHP.ControlFlow.Tests
                 p.Function("g", "/** @return int */", None, EndlessFor(p)) },
                 "NoExitPoint 'function f() { while (true) { } }': Routine has no possible exit point.",
                 "NoExitPoint 'function g() { for (;;) { } }': Routine has no possible exit point.");
+            // objects of any class may be dereferenced, a string may not
+            yield return Case("<?php class A { function m() { $this->n = 'x'; } } function f() { $o = new A(); $s = 'abc'; $o->m(); return $s->len(); }", p => new Statement[] {
+                p.Class("A", p.MethodDecl("m", null, None, p.Stmt(p.Set(p.Field(p.V("this"), "n"), p.S("x"))))),
+                p.Function("f", None, p.Stmt(p.Set(p.V("o"), p.New(p.Type("A")))), p.Stmt(p.Set(p.V("s"), p.S("abc"))),
+                    p.Stmt(p.Method(p.V("o"), "m")), p.Return(p.Method(p.V("s"), "len"))) },
+                "DereferencingScalar '$s': Attempting to dereference variable [$s] of scalar type [String].");
+            // try without catch, and a finally block's variables
+            yield return Case("<?php function t() { try { f(); } finally { echo 'f'; } echo 'x'; } function u() { try { f(); } catch (E $e) { } finally { $z = 1; echo $z; } }", p => new Statement[] {
+                p.Function("t", None, Try(p, p.Block(p.Stmt(p.Call("f"))), null, p.Echo(p.S("f"))), p.Echo(p.S("x"))),
+                p.Function("u", None, Try(p, p.Block(p.Stmt(p.Call("f"))), Catch(p), p.Stmt(p.Set(p.V("z"), p.I(1))), p.Echo(p.V("z")))) });
+            // a compound assignment assigns its result, a post-increment's value is the old one
+            yield return Case("<?php function f() { $x = 1; $x -= 1; $i = 0; if ($i++) { echo 'one'; } if ($x) { echo 'nonzero'; } else { echo 'zero'; } }", p => new Statement[] { p.Function("f", None,
+                p.Stmt(p.Set(p.V("x"), p.I(1))), p.Stmt(p.Set(Operations.AssignSub, p.V("x"), p.I(1))), p.Stmt(p.Set(p.V("i"), p.I(0))),
+                p.If(p.Inc(p.V("i")), p.Block(p.Echo(p.S("one")))),
+                p.If(p.V("x"), p.Block(p.Echo(p.S("nonzero"))), p.Block(p.Echo(p.S("zero"))))) },
+                "DeadCode 'echo 'one';': " + Dead);
+        }
+
+        /// <summary><c>try { ... } catch (E $e) { } finally { ... }</c>, with no catch when <paramref name="catchItem"/> is null.</summary>
+        private static TryStmt Try(Php p, BlockStmt body, CatchItem catchItem, params Statement[] fin)
+        {
+            var finallyItem = new FinallyItem(p.Over("finally", fin[0], fin[fin.Length - 1]), fin.ToList());
+            return new TryStmt(p.Over("try", body, fin[fin.Length - 1]), body.Statements.ToList(),
+                catchItem == null ? null : new List<CatchItem> { catchItem }, finallyItem);
+        }
+
+        private static CatchItem Catch(Php p)
+        {
+            p.Find("E");
+            var e = p.V("e");
+            var block = p.Block();
+            return new CatchItem(p.Over("catch", e, block), new PHP.Core.GenericQualifiedName(Php.Name("E")), e, new List<Statement>());
         }
 
         [Theory]

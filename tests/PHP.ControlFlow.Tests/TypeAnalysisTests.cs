@@ -96,6 +96,15 @@ namespace PHP.ControlFlow.Tests
         }
 
         [Fact]
+        public void ACompoundAssignmentGivesTheVariableTheTypeOfItsResult()
+        {
+            var php = new Php("<?php function f() { $t = 'a'; $t .= 1; return $t; }");
+            var f = php.Function("f", new FormalParam[0], php.Stmt(php.Set(php.V("t"), php.S("a"))),
+                php.Stmt(php.Set(Operations.AssignAppend, php.V("t"), php.I(1))), php.Return(php.V("t")));
+            Assert.Equal("String", Returns(Analyze(php, f, f)));
+        }
+
+        [Fact]
         public void FieldsTakeTheirTypesFromPhpDocAndFromAssignments()
         {
             var php = new Php("<?php class A { public $s; public $t; function n() { $this->t = 'q'; } function m() { return $this->s; } function u() { return $this->t; } }");

@@ -295,7 +295,8 @@ namespace PHP.ControlFlow.Analyses.TypeAnalysis
             // An uninitialised type has no information, so no scalar warning is given.
             if (!type.IsUninitialized)
             {
-                var objectType = ExTypeInfo.GetTypeInfo(PhpTypeCode.Object);
+                // Any object, of whatever class, may be dereferenced.
+                var objectType = ExTypeInfo.GetTypeInfo(PhpTypeCode.UnknownObject, PhpTypeCode.Object);
                 if (CheckTypeMismatch(objectType, type))
                 {
                     ReportWarning(AnalysisWarnings.DereferencingScalar, isMemberOf.Span, isMemberOf.Span, ToString(isMemberOf.GetTypeInfo()));

@@ -47,7 +47,13 @@ namespace PHP.ControlFlow.Framework.Phil {
 
         public override Expression RValue
         {
-            get { return ((ValueAssignEx)this.AssignExpression).RValue; }
+            // A compound assignment such as .= yields itself as the assigned value, since the
+            // binary operation it implies computes the new value, as for inc/dec.
+            get
+            {
+                var assignEx = (ValueAssignEx)this.AssignExpression;
+                return assignEx.Operation.AssignToNoAssign() == null ? assignEx.RValue : assignEx;
+            }
         }
     }
 

@@ -140,12 +140,12 @@ namespace PHP.ControlFlow.Framework.Tables
 
         /// <summary>
         /// The wildcard is turned into a regex and matched against each qualified name's string
-        /// form. All declarations under a matching name are returned, and the search runs lazily on
-        /// enumeration.
+        /// form, ignoring case as PHP does for these names. All declarations under a matching name
+        /// are returned, and the search runs lazily on enumeration.
         /// </summary>
         private static IEnumerable<T> WildcardSearch<T>(MultiDictionary<QualifiedName, T> items, string wildcard) where T : class
         {
-            Regex r = new Regex(wildcard.WildcardToRegex());
+            Regex r = new Regex(wildcard.WildcardToRegex(), RegexOptions.IgnoreCase);
             foreach (QualifiedName item in items.Keys)
             {
                 if (r.IsMatch(item.ToString()))
