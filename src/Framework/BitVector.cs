@@ -191,9 +191,11 @@ namespace PHP.ControlFlow.Framework
 
         public override int GetHashCode()
         {
-            // Hashes the array reference, so equal contents in different vectors give different
-            // hash codes.
-            return this.data.GetHashCode();
+            // Hashes the contents, so vectors that are Equals give the same hash code.
+            int hash = 0;
+            for (int i = 0; i < this.data.Length; i++)
+                hash = hash * 31 + this.data[i];
+            return hash;
         }
 
         public override bool Equals(object obj)

@@ -169,7 +169,7 @@ namespace PHP.ControlFlow.Framework
                 {
                     // The warning points at the first statement of the dead block. Blocks with no
                     // statements are marked and removed without a warning.
-                    warningSink.Report(new Warning(AnalysisWarnings.DeadCode, routine.Value, exit.Statements.First().Span));
+                    warningSink.Report(new Warning(AnalysisWarnings.DeadCode, routine.GetValueOrDefault(), exit.Statements.First().Span));
                 }
                 exit.IsDeadCode = true;
                 if (deadBlocks == null) deadBlocks = new List<BasicBlock>();

@@ -156,6 +156,8 @@ namespace PHP.ControlFlow.Framework
                         // For each predecessor of the node...
                         foreach (var predecessor in node.Previous)
                         {
+                            // An unreachable predecessor has no dominator to walk up to.
+                            if (tree[predecessor.Source.Index] == -1) continue;
                             // ... go up the dominator tree while node is not strictly dominates current, and mark
                             // that node as current's dom. frontier.
                             for (var current = predecessor.Source.Index; current != tree[node.Index]; current = tree[current])

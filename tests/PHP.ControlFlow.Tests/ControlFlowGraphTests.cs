@@ -116,11 +116,12 @@ namespace PHP.ControlFlow.Tests
                 return new Statement[] { p.While(a, body), p.Echo(p.I(7)) };
             }, "#0 -> $a, $a -> $b 1 [$a], $a -> echo 7; [NOT $a], $b 1 -> #3 [$b==1], $b 1 -> 2 [NOT $b==1], #3 -> $a, 2 -> #5 [$b==2], 2 -> echo 5; [NOT $b==2], #5 -> echo 7;, echo 5; -> $a");
             // exceptions
+            // g() leads to the catch block as well, so it comes before it
             yield return Case("<?php try { f(); g(); } catch (Exception $e) { echo $e; } echo 7;", p =>
             {
                 var body = new List<Statement> { p.Stmt(p.Call("f")), p.Stmt(p.Call("g")) };
                 return new Statement[] { new TryStmt(default(Span), body, new List<CatchItem> { Catch(p, "Exception", p.V("e"), p.Echo(p.V("e"))) }, null), p.Echo(p.I(7)) };
-            }, "f() -> $e echo $e;, f() -> g(), $e echo $e; -> echo 7;, g() -> $e echo $e;, g() -> echo 7;");
+            }, "f() -> $e echo $e;, f() -> g(), g() -> $e echo $e;, g() -> echo 7;, $e echo $e; -> echo 7;");
             yield return Case("<?php try { f(); } catch (E $e) { echo 2; } finally { echo 1; } echo 7;", p =>
             {
                 var body = new List<Statement> { p.Stmt(p.Call("f")) };
@@ -173,9 +174,11 @@ namespace PHP.ControlFlow.Tests
         {
             var php = new Php(code);
             var graph = ControlFlowGraph.Construct(php.File(((Func<Php, Statement[]>)build)(php)));
-            Assert.Equal(dead != "", graph.RemoveDeadCode());
+            var warnings = new List<Warning>();
+            Assert.Equal(dead != "", graph.RemoveDeadCode(warningSink: new ActionWarningSink(warnings.Add)));
             Assert.Equal(edges, Edges(graph, php));
             Assert.Equal(dead, string.Join(", ", graph.DeadBlocks.Select(b => Text(b, php))));
+            Assert.Equal(graph.DeadBlocks.Where(b => b.Statements.Any()).Select(b => b.Statements[0].Span), warnings.Select(w => w.Span));
         }
 
         public static IEnumerable<object[]> Dominators()
@@ -203,6 +206,17 @@ namespace PHP.ControlFlow.Tests
             var frontiers = tree.BuildDomFrontiers();
             Assert.Equal(expected, string.Join(", ", graph.Blocks.Select(b =>
                 Text(b, php) + ": " + Text(tree.GetIntermediateDominator(b), php) + " {" + string.Join(" ", frontiers.GetDomFrontiers(b).Select(f => Text(f, php))) + "}")));
+        }
+
+        [Fact]
+        public void DomFrontiersOfAnOrderedGraphPassOverAnUnreachablePredecessor()
+        {
+            var php = new Php("<?php if ($a) { return; echo 1; } echo 7;");
+            var graph = ControlFlowGraph.Construct(php.File(php.If(php.V("a"), php.Block(php.Return(), php.Echo(php.I(1)))), php.Echo(php.I(7))));
+            graph.OrderNodes();
+            var frontiers = DomTreeBuilder.Build(graph).BuildDomFrontiers();
+            Assert.Equal("$a {}, return; {#3}, echo 7; {#3}, #3 {}, echo 1; {}", string.Join(", ", graph.Blocks.Select(b =>
+                Text(b, php) + " {" + string.Join(" ", frontiers.GetDomFrontiers(b).Select(f => Text(f, php))) + "}")));
         }
 
         private static object[] Case(string code, Func<Php, Statement[]> build, string edges, string dead = "")

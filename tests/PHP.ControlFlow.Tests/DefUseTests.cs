@@ -71,6 +71,15 @@ namespace PHP.ControlFlow.Tests
             Assert.Equal(expected, Reaching(php, built.Item1, built.Item2, variable));
         }
 
+        [Fact]
+        public void BitVectorsOfEqualContentsAreOneKey()
+        {
+            var a = new Framework.BitVector(10);
+            var b = new Framework.BitVector(10);
+            a[9] = b[9] = true;
+            Assert.Single(new HashSet<Framework.BitVector> { a, b });
+        }
+
         private static object[] Case(string code, Func<Php, Tuple<FunctionDecl, LangElement>> build, string variable, params string[] expected)
         {
             return new object[] { code, build, variable, expected };

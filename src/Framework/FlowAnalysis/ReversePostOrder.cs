@@ -13,13 +13,15 @@ namespace PHP.ControlFlow.Framework.FlowAnalysis
     {
         /// <summary>
         /// Visited means pushed but not yet expanded. ToBePutInResult means the successors have
-        /// been pushed, so the next time the node is on top it is emitted in post-order.
+        /// been pushed, so the next time the node is on top it is emitted in post-order. Done
+        /// means emitted; an older entry of the node still on the stack is only popped.
         /// </summary>
         private enum State
         {
             NotVisited,
             Visited,
-            ToBePutInResult
+            ToBePutInResult,
+            Done
         };
 
         /// <summary>
@@ -52,15 +54,21 @@ namespace PHP.ControlFlow.Framework.FlowAnalysis
                 {
                     result.Add(node);
                     stack.Pop();
+                    states[node.Index] = State.Done;
+                }
+                else if (states[node.Index] == State.Done)
+                {
+                    stack.Pop();
                 }
                 else
                 {
                     states[node.Index] = State.ToBePutInResult;
                     foreach (var nextNode in node.Next)
                     {
-                        // A node is pushed at most once, because it is marked before its index can
-                        // be checked again.
-                        if (states[nextNode.Target.Index] == State.NotVisited)
+                        // A node pushed but not expanded yet is pushed again, so that it is expanded
+                        // (and emitted) before the node that leads to it. Nodes being expanded
+                        // (back edges) and emitted ones are not pushed.
+                        if (states[nextNode.Target.Index] == State.NotVisited || states[nextNode.Target.Index] == State.Visited)
                         {
                             stack.Push(nextNode.Target);
                             states[nextNode.Target.Index] = State.Visited;
