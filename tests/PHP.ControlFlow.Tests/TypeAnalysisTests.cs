@@ -196,18 +196,19 @@ namespace PHP.ControlFlow.Tests
         [Fact]
         public void GraphLessAnalysisTypesStraightLineCodeAndLoops()
         {
-            var php = new Php("<?php function g() { $x = 1; $s = 'a' . $x; $c = true; while ($c) { $y = $x; $x = 'q'; } return $x; }");
+            var php = new Php("<?php function g() { $x = 1; $s = 'a' . $x; $c = true; while ($c) { $y = $x; $x = 'q'; } if ($c) { $z = 1; } else { $z = 1.5; } $w = $z; return $x; }");
             var seen = new List<Expression>();
             System.Func<Expression, Expression> k = e => { seen.Add(e); return e; };
             var f = php.Function("g", new FormalParam[0], php.Stmt(php.Set(php.V("x"), k(php.I(1)))), php.Stmt(php.Set(php.V("s"), k(php.Concat(php.S("a"), k(php.V("x")))))),
                 php.Stmt(php.Set(php.V("c"), php.B(true))),
                 php.While(php.V("c"), php.Block(php.Stmt(php.Set(php.V("y"), k(php.V("x")))), php.Stmt(php.Set(php.V("x"), php.S("q"))))),
-                php.Return(k(php.V("x"))));
+                php.If(php.V("c"), php.Block(php.Stmt(php.Set(php.V("z"), php.I(1)))), php.Block(php.Stmt(php.Set(php.V("z"), php.D("1.5"))))),
+                php.Stmt(php.Set(php.V("w"), k(php.V("z")))), php.Return(k(php.V("x"))));
             var driver = AnalysisDriver.CreateTypeAnalysisDriver();
             driver.CodeTables.UpdateAST("a.php", php.File(f));
             var ctx = RoutineContext.Create(new RoutineDecl(f, null), driver.TypeTables, new RoutineContext.Settings { CodeTablesSettings = new CodeTablesSettings() });
             new GraphLessTypeAnalysis(ctx, driver.TypeTables, new TypeAnalysisSettings()).Analyze(f.Body);
-            Assert.Equal(new[] { "Integer", "Integer", "String", "String|Integer", "String|Integer" }, seen.Select(e => T(e, ctx)));
+            Assert.Equal(new[] { "Integer", "Integer", "String", "String|Integer", "Integer|Double", "String|Integer" }, seen.Select(e => T(e, ctx)));
             Assert.Equal("String|Integer", Returns(ctx));
         }
     }

@@ -145,6 +145,8 @@ namespace PHP.ControlFlow.Framework.FlowAnalysis
                 branches.Add(CurrentDataFlow);
                 if (i < x.Conditions.Count - 1)
                     CurrentDataFlow = cond;
+                else
+                    cond.Dispose();
             }
 
             for (int i = 0; i < branches.Count - 1; i++)
