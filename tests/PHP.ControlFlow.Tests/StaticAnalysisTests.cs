@@ -134,6 +134,13 @@ namespace PHP.ControlFlow.Tests
             yield return Case("<?php function f() { list($a, $b) = 5; return $a . $b; }", p => new Statement[] { p.Function("f", None,
                 p.Stmt(ListOf(p, p.V("a"), p.V("b"))), p.Return(p.Concat(p.V("a"), p.V("b")))) },
                 "ListExWithoutArrayAsRValue 'list($a, $b) = 5': Using list(...) on a value of type [Integer] as the right hand operand: possible logic error.");
+            // a nested list takes no item from a variable
+            yield return Case("<?php function f($v) { list($a, list($b)) = $v; return $a . $b; }", p =>
+            {
+                var ps = new[] { p.P("v") }; var a = p.V("a"); var b = p.V("b"); var inner = new ListEx(p.Over("list", b, b), new List<Expression> { b }, null);
+                var v = p.V("v"); var list = new ListEx(p.Over("list", a, v), new List<Expression> { a, inner }, v);
+                return new Statement[] { p.Function("f", ps, p.Stmt(list), p.Return(p.Concat(p.V("a"), p.V("b")))) };
+            });
             yield return Case("<?php function g(&$a) { $a = 1; } function f() { g(1); }", p => new Statement[] {
                 p.Function("g", new[] { p.P("a", byRef: true) }, p.Stmt(p.Set(p.V("a"), p.I(1)))), p.Function("f", None, p.Stmt(p.Call("g", p.I(1)))) },
                 "CannotBePassedAsReference '1': Parameter [1] of [g] must be passed in a variable as it is marked as passed by reference.");

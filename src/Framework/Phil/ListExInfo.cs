@@ -156,9 +156,8 @@ namespace PHP.ControlFlow.Framework.Phil {
                     ListExInfo nestedList = lvalue as ListExInfo;
                     if (nestedList != null)
                     {
-                        // rvalueForLValue is dereferenced here without a null check, unlike the
-                        // plain-variable case.
-                        nestedList.HandleAssignment(rvalueForLValue, rvalueForLValue.GetTypeInfo(), ctx, isRefAssignment);
+                        nestedList.HandleAssignment(rvalueForLValue,
+                            rvalueForLValue != null ? rvalueForLValue.GetTypeInfo() : ExTypeInfo.AnyType, ctx, isRefAssignment);
                     }
                     else
                     {
