@@ -103,6 +103,14 @@ namespace PHP.ControlFlow.Tests
         }
 
         [Fact]
+        public void AConstantDeclaredInTwoFilesIsUnknown()
+        {
+            var tables = Tables();
+            tables.UpdateAST("c.php", FileB("<?php class Item {} const NAME = 'n';"));
+            Assert.Equal(PhpTypeCode.Unknown, tables.GetGlobalConstant(Php.Name("NAME")).Type);
+        }
+
+        [Fact]
         public void UpdateReplacesAFilesDeclarationsAndRemoveDropsThemRaisingEvents()
         {
             var tables = Tables();

@@ -650,9 +650,9 @@ namespace PHP.ControlFlow.Framework.Phil
 		{
 			get
 			{
-				// Known routines are always accepted, whatever their return kind; for others the
-				// decision rests on whether the routine can return a reference.
-				if (routineRef.IsKnownRoutine) return true;
+				// Unknown routines are always accepted; for known ones the decision rests on
+				// whether the routine can return a reference.
+				if (!routineRef.IsKnownRoutine) return true;
 				return routineRef.RoutineTypesInfo.CanReturnReference;
 			}
 		}

@@ -59,8 +59,8 @@ namespace PHP.ControlFlow.Framework.Tables
             if (lowerName.Equals("null"))
                 return new ConstantInfo(TypeAnalysis.PhpTypeCode.Null, null);
 
-            // SingleOrDefault throws when the same global constant is declared more than once.
-            ConstantInfo info = this.globalConstants[name].SingleOrDefault();
+            // A constant declared more than once, like one not declared, is unknown.
+            ConstantInfo info = this.globalConstants[name].SingleOrDefaultNoException();
             if (info != null)
                 return info;
 
