@@ -37,8 +37,8 @@ namespace PHP.ControlFlow.Framework.FlowAnalysis
         public Expression BranchingExpression { get; private set; }
 
         /// <summary>
-        /// Returns true if <see cref="BranchingExpression"/> is null.
+        /// Returns true if <see cref="BranchingExpression"/> is not null.
         /// </summary>
-        public bool HasExpression { get { return BranchingExpression == null; } }
+        public bool HasExpression { get { return BranchingExpression != null; } }
     }
 }

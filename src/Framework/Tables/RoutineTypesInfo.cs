@@ -64,7 +64,8 @@ namespace PHP.ControlFlow.Framework.Tables
 
         /// <summary>
         /// Builds one shared context holding every type named by the hints, so that the return,
-        /// parameter and $this infos all index into the same context. A null hint becomes AnyType.
+        /// parameter and $this infos all index into the same context. A null hint becomes AnyType,
+        /// but for the return, which stays uninitialized so that the inferred return type is used.
         /// </summary>
         public static RoutineTypesInfo Create(
             RoutineDecl routineDecl,
@@ -97,7 +98,7 @@ namespace PHP.ControlFlow.Framework.Tables
             return new RoutineTypesInfo(
                 ctx,
                 routineDecl,
-                GetExTypeInfo(returnTypeHint, ctx, tables),
+                returnTypeHint != null ? GetExTypeInfo(returnTypeHint, ctx, tables) : default(ExTypeInfo),
                 paramTinfos,
                 GetExTypeInfo(thisVariableType, ctx, tables));
         }
@@ -119,9 +120,9 @@ namespace PHP.ControlFlow.Framework.Tables
             ExTypeInfo thisVariableType = default(ExTypeInfo),
             TypeInfoContext typeInfoContext = null)
         {
-            // An uninitialized ExTypeInfo (the default struct value) would mean "no information";
-            // it is replaced with AnyType so later lookups never see it.
-            if (returnTypeHint.IsUninitialized) returnTypeHint = ExTypeInfo.AnyType;
+            // An uninitialized ExTypeInfo (the default struct value) means "no information". For
+            // $this it is replaced with AnyType; a missing return hint stays uninitialized, so
+            // that the inferred return type is used.
             if (thisVariableType.IsUninitialized) thisVariableType = ExTypeInfo.AnyType;
             if (typeInfoContext == null) typeInfoContext = TypeInfoContext.GetEmptyTypeInfoContext();
 

@@ -61,7 +61,7 @@ namespace PHP.ControlFlow.Framework.TypeAnalysis
 
             PhpTypeCodesMask = 0ul;
 
-            for (int i = 0; i < PhpTypeCodeHighestValue; i++)
+            for (int i = 0; i <= PhpTypeCodeHighestValue; i++)
             {
                 PhpTypeCodesMask |= 1ul << i;
             }
@@ -160,7 +160,7 @@ namespace PHP.ControlFlow.Framework.TypeAnalysis
 
         public IEnumerable<TypeRef> GetTypes(TypeInfoContext context)
         {
-            for (int i = StartOfTypeRefsIndex; i <= StartOfTypeRefsIndex + context.TypesCount; i++)
+            for (int i = StartOfTypeRefsIndex; i < StartOfTypeRefsIndex + context.TypesCount; i++)
             {
                 if (data[i])
                     yield return GetTypeRef(i, context);

@@ -49,21 +49,20 @@ namespace PHP.ControlFlow.Framework.Utils
         [Conditional("DEBUG")]
         public static void RequiresNotNull<T>(T obj) where T : class
         {
-            // The type name appears in the message only for a non-null argument. The captured
-            // stack trace shows the caller that broke the precondition.
-            FailIfFalse(obj != null, "Null reference passed as an argument. Type is " + (obj == null ? "unknown" : typeof(T).ToString()) +
+            // The message names the argument's static type. The captured stack trace shows the
+            // caller that broke the precondition.
+            FailIfFalse(obj != null, "Null reference passed as an argument. Type is " + typeof(T) +
             " and stack trace is\n" + Environment.StackTrace);
         }
 
         [Conditional("DEBUG")]
         private static void FailIfFalse(bool condition, string message)
         {
-            // The exception comes from ThrowException and ends this method, so the file write
-            // after it does not run.
+            // The failed assertion is written to the file before ThrowException ends this method.
             if (!condition)
             {
-                ThrowException(message);
                 LogIntoFile(message);
+                ThrowException(message);
             }
         }
 

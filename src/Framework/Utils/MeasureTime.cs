@@ -33,9 +33,8 @@ namespace PHP.ControlFlow.Framework.Utils
         public static void StartStopwatch(string name, string context = null)
         {
             Stopwatch stopwatch;
-            // Only the first start of a name registers it. The per-context log is created only if
-            // that first call passes a context, so later calls that pass a context need one given
-            // here.
+            // Only the first start of a name registers it. The per-context log is created by the
+            // first start or stop that passes a context.
             if (!stopwatches.TryGetValue(name, out stopwatch))
             {
                 stopwatch = stopwatches[name] = new Stopwatch();
@@ -59,6 +58,7 @@ namespace PHP.ControlFlow.Framework.Utils
             globalCounters[name] += stopwatches[name].ElapsedMilliseconds;
             if (context != null)
             {
+                if (!results.ContainsKey(name)) results[name] = new StringBuilder();
                 results[name].AppendFormat("{0}: {1}ms\n", context, stopwatches[name].ElapsedMilliseconds);
             }
         }
