@@ -78,6 +78,8 @@ namespace PHP.ControlFlow.Analyses
         public void RemoveAnalysesResults(RoutineDecl routine)
         {
             routine.GenericRoutineDecl.SetRoutineContext(null);
+            // The types info left by a freed context would still mark the routine as analysed.
+            routine.SetRoutineTypesInfo(null);
             DoRemoveAnalysesResults(routine);
         }
 

@@ -24,7 +24,7 @@ namespace PHP.ControlFlow.Analyses
         /// <summary>
         /// Represents internal null values (used for distinguishing initilized variables with null value from uninitialized variables).
         /// </summary>
-        private static readonly object NullValue = new object();
+        internal static readonly object NullValue = new object();
 
         /// <summary>
         /// Slot encoding: null means uninitialized (bottom), NullValue means a variable known to

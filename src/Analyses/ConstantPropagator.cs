@@ -91,7 +91,9 @@ namespace PHP.ControlFlow.Analyses
             // A must-reference target certainly receives the value. A may-reference target might
             // or might not, so its previous known value can no longer be trusted.
             foreach (int varIndex in lValueInfo.GetMustReferenceVars(CreateStatementContext(), false)) {
-                DataFlow.SetValue(varIndex, value);
+                // A null constant is stored as NullValue, apart from the internal null of an
+                // uninitialized variable.
+                DataFlow.SetValue(varIndex, value ?? ConstantPropagationDataFlow.NullValue);
             }
 
             foreach (int varIndex in lValueInfo.GetMayReferenceVars(CreateStatementContext(), false)) {
@@ -104,8 +106,13 @@ namespace PHP.ControlFlow.Analyses
             VarLikeConstructInfo lValueInfo = GetVarLikeConstructInfo(x.LValue);
 
             // After a reference assignment the variable aliases another storage location, so its
-            // value is no longer known. The true flag includes reference targets.
+            // value is no longer known; nor is that of any variable the target may name, such as
+            // $$name. The true flag includes reference targets.
             foreach (int var in lValueInfo.GetMustReferenceVars(CreateStatementContext(), true)) {
+                DataFlow.SetValue(var, ExpressionValue.NotAConstant);
+            }
+
+            foreach (int var in lValueInfo.GetMayReferenceVars(CreateStatementContext(), true)) {
                 DataFlow.SetValue(var, ExpressionValue.NotAConstant);
             }
         }
@@ -120,7 +127,7 @@ namespace PHP.ControlFlow.Analyses
                 return;
 
             object value = DataFlow.GetValue(directLocalVarInfo.GetVarIndex(RoutineContext));
-            ExpressionValue.SetValue(x, value);            
+            ExpressionValue.SetValue(x, value == ConstantPropagationDataFlow.NullValue ? null : value);            
         }
 
         protected override void VisitRoutineCall(Expression funcCall, IList<ActualParam> parameters, VarLikeConstructInfo[] parametersVarUseInfos, RoutineReference routineRef, VarLikeConstructInfo callVarUseInfo)

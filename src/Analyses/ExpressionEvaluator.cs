@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using PHP.Core.AST;
@@ -58,7 +59,8 @@ namespace PHP.ControlFlow.Analyses
 					{
 						if (sb == null)
 							sb = new StringBuilder();
-						sb.Append(value);
+						// PHP writes true as "1" and false as "".
+						sb.Append(value is bool ? ((bool)value ? "1" : "") : value);
 					}
 					else
 					{
@@ -244,9 +246,11 @@ namespace PHP.ControlFlow.Analyses
 					argVal = x.Expr.GetValue();
 					if (argVal is int)
 						x.SetValue(-((int)argVal));
+					else
+						x.SetValue(ExpressionValue.NotAConstant);
 					break;
 				case Operations.Print:
-					x.SetValue(null);
+					x.SetValue(1);
 					break;
 				default:
 					x.SetValue(ExpressionValue.NotAConstant);
@@ -347,9 +351,12 @@ namespace PHP.ControlFlow.Analyses
 				case Operations.BitAnd:
 					return DoOp<int>(leftVal, rightVal, (a, b) => a & b);
 				case Operations.Equal:
-					return object.Equals(leftVal, rightVal);
+					return LooselyEqual(leftVal, rightVal);
 				case Operations.NotEqual:
-					return !object.Equals(leftVal, rightVal);
+					{
+						var result = LooselyEqual(leftVal, rightVal);
+						return result is bool ? !(bool)result : result;
+					}
                 case Operations.Identical:
                     return object.Equals(leftVal, rightVal) ? AreIdentical(leftType, rightType) : false;
                 case Operations.NotIdentical:
@@ -375,15 +382,15 @@ namespace PHP.ControlFlow.Analyses
 				case Operations.GreaterOrEqual:
 					return DoOp<int>(leftVal, rightVal, (a, b) => a >= b);
 				case Operations.ShiftLeft:
-					return DoOp<int>(leftVal, rightVal, (a, b) => a << b);
+					return DoOp<int>(leftVal, rightVal, (a, b) => b >= 0 && b < 64 ? Narrow((long)a << b) : ExpressionValue.NotAConstant);
 				case Operations.ShiftRight:
-					return DoOp<int>(leftVal, rightVal, (a, b) => a >> b);
+					return DoOp<int>(leftVal, rightVal, (a, b) => b >= 0 && b < 64 ? Narrow((long)a >> b) : ExpressionValue.NotAConstant);
 				case Operations.Add:
-					return DoOp<int>(leftVal, rightVal, (a, b) => a + b);
+					return DoOp<int>(leftVal, rightVal, (a, b) => Narrow((long)a + b));
 				case Operations.Sub:
-					return DoOp<int>(leftVal, rightVal, (a, b) => a - b);
+					return DoOp<int>(leftVal, rightVal, (a, b) => Narrow((long)a - b));
 				case Operations.Mul:
-					return DoOp<int>(leftVal, rightVal, (a, b) => a * b);
+					return DoOp<int>(leftVal, rightVal, (a, b) => Narrow((long)a * b));
 				case Operations.Div:
                     return ExpressionValue.NotAConstant;
 				case Operations.Mod:
@@ -392,6 +399,40 @@ namespace PHP.ControlFlow.Analyses
 				default:
 					return ExpressionValue.NotAConstant;
 			}
+		}
+
+		/// <summary>
+		/// An integer result is an int while it fits, else the long that PHP's 64-bit integer holds.
+		/// </summary>
+		private static object Narrow(long value)
+		{
+			return value >= int.MinValue && value <= int.MaxValue ? (object)(int)value : value;
+		}
+
+		/// <summary>
+		/// PHP's loose ==: numbers and numeric strings compare by their numeric value, two values of
+		/// one other kind (or two nulls) as they are; other pairs, such as 0 and false, are left
+		/// unfolded.
+		/// </summary>
+		private static object LooselyEqual(object a, object b)
+		{
+			double x, y;
+			if (IsNumber(a, out x) && IsNumber(b, out y))
+				return x == y;
+			if (a == null || b == null ? a == b : a.GetType() == b.GetType())
+				return object.Equals(a, b);
+			return ExpressionValue.NotAConstant;
+		}
+
+		private static bool IsNumber(object value, out double number)
+		{
+			number = 0;
+			if (value is int || value is long || value is double)
+				number = Convert.ToDouble(value);
+			else if (!(value is string) || !double.TryParse((string)value, NumberStyles.Float, CultureInfo.InvariantCulture, out number)
+				|| double.IsNaN(number) || double.IsInfinity(number))
+				return false;
+			return true;
 		}
 	}
 }

@@ -53,8 +53,8 @@ namespace PHP.ControlFlow.Analyses
 
             bool removedNodes;
             // Constant propagation and type analysis can each prove branches dead; the loop
-            // repeats while removing nodes may expose more constants. It repeats only when both
-            // dead-code removals in one pass removed nodes.
+            // repeats while removing nodes may expose more constants, that is when either
+            // dead-code removal in one pass removed nodes.
             do
             {
                 removedNodes = false;
@@ -74,7 +74,7 @@ namespace PHP.ControlFlow.Analyses
                 FlowGraphTypeAnalysis.Analyze(ctx, tables, typeAnalysisSettings);
                 exprEvaluator.VisitFlowGraph(ctx.FlowGraph);
                 var bla = ctx.FlowGraph.RemoveDeadCode(ctx.RoutineTypesInfo.RoutineDecl, warningSink);
-                removedNodes &= bla;
+                removedNodes |= bla;
 
                 log.WriteLine("Analyzing {0} - type analysis, dead code removed {1}", ctx.RoutineTypesInfo.RoutineDecl, bla);
 

@@ -54,6 +54,13 @@ namespace PHP.ControlFlow.Tests
             return new ListEx(new Span(start, five.Span.Start + 1 - start), new List<Expression>(items), five);
         }
 
+        /// <summary><c>$$name</c></summary>
+        private static IndirectVarUse Indirect(Php p, string name)
+        {
+            var v = p.V(name);
+            return new IndirectVarUse(new Span(v.Span.Start - 1, v.Span.Length + 1), v);
+        }
+
         private static ArrayEx EmptyArray(Php p) { return new ArrayEx(p.Find("array()"), new List<Item>()); }
 
         private static object[] Case(string code, Func<Php, Statement[]> build, params string[] expected)
@@ -79,6 +86,35 @@ namespace PHP.ControlFlow.Tests
             Assert.Equal(new[] {
                 "UnusedVariable '$x': Variable [$x] is never used.",
                 "UninitializedVarUse '$y': Uninitialized reference of variable [$y]." }, Texts(php, sink.Warnings));
+        }
+
+        [Fact]
+        public void ARoutineWhoseResultsWereRemovedIsAnalysedAgain()
+        {
+            var warnings = new List<Warning>();
+            var driver = AnalysisDriver.CreateStaticAnalysisDriver(warnings.Add, new CodeTablesSettings(), null, new WarningAnalysisSettings { FreeRoutineContexts = true });
+            var a = new Php("<?php function g() { return 1; }");
+            driver.UpdateAndAnalyze("a.php", a.File(a.Function("g", None, a.Return(a.I(1)))));
+            var b = new Php("<?php /** @return int */ function f() { return g(); }");
+            var bFile = driver.UpdateAndAnalyze("b.php", b.File(b.Function("f", "/** @return int */", None, b.Return(b.Call("g")))));
+            // changing a.php removes the results of f, which called g
+            var a2 = new Php("<?php function g() { return 'x'; }");
+            driver.UpdateAndAnalyze("a.php", a2.File(a2.Function("g", None, a2.Return(a2.S("x")))));
+            driver.AnalyzeFile(bFile);
+            Assert.Equal(new[] { "ReturnTypeMismatch 'g()': Function [f] returns an incorrect type [String] instead of the hinted type [Integer]." }, Texts(b, warnings));
+        }
+
+        [Fact]
+        public void ConstantPropagationKeepsANullConstantApartFromAnUnsetVariable()
+        {
+            var php = new Php("<?php function f() { $a = null; return $a; }");
+            var f = php.Function("f", None, php.Stmt(php.Set(php.V("a"), php.Null())), php.Return(php.V("a")));
+            var driver = AnalysisDriver.CreateTypeAnalysisDriver();
+            driver.CodeTables.UpdateAST("a.php", php.File(f));
+            var ctx = RoutineContext.Create(new RoutineDecl(f, null), driver.TypeTables, new RoutineContext.Settings { CodeTablesSettings = new CodeTablesSettings() });
+            new ConstantPropagationAnalysis(driver.TypeTables, ctx).Analyze();
+            var exit = (ConstantPropagationDataFlow)ctx.FlowGraph.Exit.DataFlow;
+            Assert.Null(exit.GetValue(new PHP.Core.VariableName("a"), ctx));
         }
 
         [Fact]
@@ -165,7 +201,14 @@ namespace PHP.ControlFlow.Tests
                 p.Stmt(p.Set(p.V("x"), p.I(1))), p.Stmt(p.Set(Operations.AssignSub, p.V("x"), p.I(1))), p.Stmt(p.Set(p.V("i"), p.I(0))),
                 p.If(p.Inc(p.V("i")), p.Block(p.Echo(p.S("one")))),
                 p.If(p.V("x"), p.Block(p.Echo(p.S("nonzero"))), p.Block(p.Echo(p.S("zero"))))) },
-                "DeadCode 'echo 'one';': " + Dead);
+                "DeadCode 'echo 'one';': " + Dead, "DeadCode 'echo 'nonzero';': " + Dead);
+            // == and === compare values as PHP does, false joins as '', and $$n = & may rebind any local
+            yield return Case("<?php function f($n) { if (1 === 2) { echo 1; } if ('a' . false != 'a') { echo 2; } if (1 != '1') { echo 3; } $b = 1; $a = 0; $$n = &$b; if ($a) { echo 4; } }", p => new Statement[] { p.Function("f", new[] { p.P("n") },
+                p.If(p.Bin(Operations.Identical, p.I(1), p.I(2)), p.Block(p.Echo(p.I(1)))),
+                p.If(p.Bin(Operations.NotEqual, p.Concat(p.S("a"), p.B(false)), p.S("a")), p.Block(p.Echo(p.I(2)))),
+                p.If(p.Bin(Operations.NotEqual, p.I(1), p.S("1")), p.Block(p.Echo(p.I(3)))), p.Stmt(p.Set(p.V("b"), p.I(1))), p.Stmt(p.Set(p.V("a"), p.I(0))),
+                p.Stmt(p.Ref(Indirect(p, "n"), p.V("b"))), p.If(p.V("a"), p.Block(p.Echo(p.I(4))))) },
+                "DeadCode 'echo 1;': " + Dead, "DeadCode 'echo 2;': " + Dead, "DeadCode 'echo 3;': " + Dead);
         }
 
         /// <summary><c>try { ... } catch (E $e) { } finally { ... }</c>, with no catch when <paramref name="catchItem"/> is null.</summary>
