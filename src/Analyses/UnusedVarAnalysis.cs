@@ -109,8 +109,9 @@ namespace PHP.ControlFlow.Analyses
                 if (x.IsMemberOf == null)
                 {
                     // func_get_args and func_get_arg read parameters without naming them, so every
-                    // formal parameter counts as used. Only unqualified calls are matched.
-                    if (x.QualifiedName.Name.Value == "func_get_args" || x.QualifiedName.Name.Value == "func_get_arg")
+                    // formal parameter counts as used. Only unqualified calls are matched, in any
+                    // letter case as PHP names functions.
+                    if (x.QualifiedName.Name.Equals("func_get_args") || x.QualifiedName.Name.Equals("func_get_arg"))
                     {
                         var signature = Context.RoutineTypesInfo.Signature;
                         foreach (var p in signature.FormalParams)

@@ -93,11 +93,11 @@ namespace PHP.ControlFlow.Analyses
         }
 
         /// <summary>
-        /// Hash code of warning (by type, position and routine).
+        /// Hash code of warning (by type and position, as Equals compares).
         /// </summary>
         public override int GetHashCode()
         {
-            return (int)WarningType ^ Span.Start ^ RoutineDecl.GetHashCode();
+            return (int)WarningType ^ Span.Start;
         }
 
         public override string ToString()

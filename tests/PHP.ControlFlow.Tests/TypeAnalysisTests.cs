@@ -211,5 +211,20 @@ namespace PHP.ControlFlow.Tests
             Assert.Equal(new[] { "Integer", "Integer", "String", "String|Integer", "Integer|Double", "String|Integer" }, seen.Select(e => T(e, ctx)));
             Assert.Equal("String|Integer", Returns(ctx));
         }
+
+        [Fact]
+        public void GraphLessAnalysisKeepsTheFlowOfABreakOutOfAnIfWithElse()
+        {
+            var php = new Php("<?php function g($c) { while ($c) { if ($c) { $x = 1; break; } else { $y = 2; } $x = 'a'; } return $x; }");
+            var f = php.Function("g", new[] { php.P("c") }, php.While(php.V("c"), php.Block(
+                php.If(php.V("c"), php.Block(php.Stmt(php.Set(php.V("x"), php.I(1))), new JumpStmt(php.Find("break;"), JumpStmt.Types.Break, null)),
+                    php.Block(php.Stmt(php.Set(php.V("y"), php.I(2))))),
+                php.Stmt(php.Set(php.V("x"), php.S("a"))))), php.Return(php.V("x")));
+            var driver = AnalysisDriver.CreateTypeAnalysisDriver();
+            driver.CodeTables.UpdateAST("a.php", php.File(f));
+            var ctx = RoutineContext.Create(new RoutineDecl(f, null), driver.TypeTables, new RoutineContext.Settings { CodeTablesSettings = new CodeTablesSettings() });
+            new GraphLessTypeAnalysis(ctx, driver.TypeTables, new TypeAnalysisSettings()).Analyze(f.Body);
+            Assert.Equal("String|Integer", Returns(ctx));
+        }
     }
 }

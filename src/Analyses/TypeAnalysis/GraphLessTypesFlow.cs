@@ -124,18 +124,20 @@ namespace PHP.ControlFlow.Analyses.TypeAnalysis
 
         public void Dispose()
         {
-            // A copy never owned its array; the original returns it to the pool once the copies
-            // still sharing it have taken their own.
+            // Every flow returns its own flags. A copy never owned its array; the original returns
+            // it to the pool once the copies still sharing it have taken their own.
+            flagsPool.PoolInstance(used);
+            flagsPool.PoolInstance(changed);
             if (isCopy) return;
             FireBeforeChange();
             dataPool.PoolInstance(data);
-            flagsPool.PoolInstance(used);
-            flagsPool.PoolInstance(changed);
         }
 
         void FireBeforeChange()
         {
             if (BeforeOnChange != null) BeforeOnChange();
+            // Every copy told has now taken its own array and never shares again.
+            BeforeOnChange = null;
         }
 
         void BeforeOriginalChange()
