@@ -24,7 +24,7 @@ namespace PHP.ControlFlow.Framework
 
             // The start node is its own immediate dominator. That self-loop is what stops
             // Intersect at the root.
-            domTree.SetIntermediateDominator(graph.StartNode.Index, graph.StartNode.Index);
+            domTree.SetImmediateDominator(graph.StartNode.Index, graph.StartNode.Index);
             bool changed = true;
             while (changed)
             {
@@ -39,10 +39,10 @@ namespace PHP.ControlFlow.Framework
                         int newIdom = -1;
                         foreach (var previous in regularNode.Previous)
                         {
-                            int iDominator = domTree.GetIntermediateDominatorIndex(previous.Source.Index);
+                            int predIdom = domTree.GetImmediateDominatorIndex(previous.Source.Index);
                             // Predecessors that have not been processed yet are skipped. This
                             // keeps the result correct even before back edges have a dominator.
-                            if (iDominator != -1)
+                            if (predIdom != -1)
                             {
                                 if (newIdom == -1)
                                 {
@@ -60,9 +60,9 @@ namespace PHP.ControlFlow.Framework
 
                         // The outer loop repeats until one full pass changes nothing. Each change
                         // moves a dominator closer to the root, so the loop ends.
-                        if (domTree.GetIntermediateDominatorIndex(regularNode.Index) != newIdom)
+                        if (domTree.GetImmediateDominatorIndex(regularNode.Index) != newIdom)
                         {
-                            domTree.SetIntermediateDominator(regularNode.Index, newIdom);
+                            domTree.SetImmediateDominator(regularNode.Index, newIdom);
                             changed = true;
                         }
                     }
@@ -102,12 +102,12 @@ namespace PHP.ControlFlow.Framework
                 }
             }
 
-            public int GetIntermediateDominatorIndex(int nodeIdx)
+            public int GetImmediateDominatorIndex(int nodeIdx)
             {
                 return tree[nodeIdx];
             }
 
-            public void SetIntermediateDominator(int nodeIdx, int dominatorIdx)
+            public void SetImmediateDominator(int nodeIdx, int dominatorIdx)
             {
                 tree[nodeIdx] = dominatorIdx;
             }

@@ -40,7 +40,7 @@ namespace PHP.ControlFlow.Framework
 
 		#endregion
 
-		#region Funtions
+		#region Functions
 
 		internal UInt64 GetData()
 		{

@@ -96,7 +96,7 @@ namespace PHP.ControlFlow.Framework.DefUse
                 }
             }
 
-            var analysis = new DefUseDataFlowOperations(ctx, blockDefinitions, signature.FormalParams.Length);
+            var analysis = new DefUseAnalysis(ctx, blockDefinitions, signature.FormalParams.Length);
             new WorklistAlgorithm<BasicBlock, BitVector>(analysis).Run(ctx.FlowGraph);
 
             // Each block's entry vector is split per variable into an index of a set of definitions.

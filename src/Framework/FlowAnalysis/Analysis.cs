@@ -15,11 +15,11 @@ namespace PHP.ControlFlow.Framework.FlowAnalysis
         #region Implementation of Analysis
 
         /// <remarks>
-        /// During the analysis, the result of the intermediate analysis is kept in this datafow.
-        /// Also the IGraphLessAnalysis instance can perform updates to the datafow and the replacing it with new datafows,
-        /// which can lead to continuous update of the datafow several times during the analysis.
-        /// Therefore, the analysis clients should always work with the datafow, which is returned by the Analysis after the analysis was completed,
-        /// i.e. the last datafow the analysis had an instance of.
+        /// During the analysis, the result of the intermediate analysis is kept in this dataflow.
+        /// Also the IGraphLessAnalysis instance can perform updates to the dataflow and the replacing it with new dataflows,
+        /// which can lead to continuous update of the dataflow several times during the analysis.
+        /// Therefore, the analysis clients should always work with the dataflow, which is returned by the Analysis after the analysis was completed,
+        /// i.e. the last dataflow the analysis had an instance of.
         /// </remarks>
         TDataFlow CurrentDataFlow { get; set; }
 

@@ -1,7 +1,7 @@
 namespace PHP.ControlFlow.Framework.FlowAnalysis
 {
     /// <summary>
-    /// <see cref="AnalysisBase{TNode,TDataFlow,TEdge}"/> that uses <see cref="DataFlowOperationsAdapter{TData}"/> for performing operations on <see cref="TDataFlow"/> data of analysis. 
+    /// <see cref="AnalysisBase{TNode,TDataFlow,TEdge}"/> that uses <see cref="DataFlowOperationsAdapter{TData}"/> for performing operations on <typeparamref name="TDataFlow"/> data of analysis. 
     /// </summary>
     public abstract class AnalysisWithDataFlowAdapter<TNode, TDataFlow, TEdge>
         : AnalysisBase<TNode, TDataFlow, TEdge>

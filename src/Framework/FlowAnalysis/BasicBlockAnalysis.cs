@@ -76,10 +76,10 @@ namespace PHP.ControlFlow.Framework.FlowAnalysis
         private static void FlowThroughUntil<T>(this IBasicBlockAnalysis<T> analysis, BasicBlock block, int lastIndexToBeAnalyzed, Statement additionalStatementToBeAnalyzed)
             where T : class
         {
-            T resultDataFlow = block.GetDataFlowAtTheBeginning<T>(analysis.GetType());
+            T entryDataFlow = block.GetDataFlowAtTheBeginning<T>(analysis.GetType());
 
             T tempDataFlow = analysis.GetEmptyDataFlow();
-            analysis.DataFlowOperations.Copy(tempDataFlow, resultDataFlow);
+            analysis.DataFlowOperations.Copy(tempDataFlow, entryDataFlow);
 
             analysis.StartAnalyzing(tempDataFlow, block);
 

@@ -34,7 +34,6 @@ namespace PHP.ControlFlow.Framework.FlowAnalysis
         }
 
         private TDataFlow emptyDataFlow;
-        private static Func<List<Expression>> exprListFactory;
         private static readonly List<Expression> EmptyExprsList = new List<Expression>();
 
         public GraphLessAnalysisVisitor(
@@ -118,9 +117,9 @@ namespace PHP.ControlFlow.Framework.FlowAnalysis
             List<TDataFlow> branches = new List<TDataFlow>(x.Conditions.Count + 1);
             // This is true when the last branch has a condition, so there is no else and the flow
             // that skips every condition must also reach the end.
-            bool hasElse = x.Conditions.Last().Condition != null;
+            bool noElse = x.Conditions.Last().Condition != null;
 
-            if (hasElse)
+            if (noElse)
                 branches.Add(CurrentDataFlow.CreateCopy());
 
             // Each of the branches has different incoming data flow
@@ -138,15 +137,15 @@ namespace PHP.ControlFlow.Framework.FlowAnalysis
                     branch.Condition.VisitMe(this);
                 // The copy holds the state after the condition, so the next condition starts from
                 // the state where this one was false.
-                TDataFlow cond = CurrentDataFlow.CreateCopy();
+                TDataFlow afterCondFlow = CurrentDataFlow.CreateCopy();
                 branch.Statement.VisitMe(this);
                 // The last branch's result is not merged in the loop below; it stays as
                 // CurrentDataFlow and the other branches are merged into it.
                 branches.Add(CurrentDataFlow);
                 if (i < x.Conditions.Count - 1)
-                    CurrentDataFlow = cond;
+                    CurrentDataFlow = afterCondFlow;
                 else
-                    cond.Dispose();
+                    afterCondFlow.Dispose();
             }
 
             for (int i = 0; i < branches.Count - 1; i++)

@@ -25,11 +25,11 @@ namespace PHP.ControlFlow.Framework.FlowAnalysis
         };
 
         /// <summary>
-        /// Reorders a list of graph nodes in revert post-order. This is a general fast way to number
+        /// Reorders a list of graph nodes in reverse post-order. This is a general fast way to number
         /// the nodes so the start node is 0 (if no unreachable nodes exist) - this gives a huge
         /// performance boost to some widely used algorithms (intersection), and makes the code cleaner.
         /// </summary>
-        /// <returns>Number of nodes which have been removed from the graph because they are not reachable from the start node.</returns>
+        /// <returns>Number of nodes that are not reachable from the start node; they are kept at the end of the list.</returns>
         public static int Reorder<T>(IGraph<T> graph) where T : IGraphNode<T>
         {
             IList<T> nodes = graph.Nodes;

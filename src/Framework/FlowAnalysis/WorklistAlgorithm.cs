@@ -273,7 +273,7 @@ namespace PHP.ControlFlow.Framework.FlowAnalysis
             if (!analysis.CanBranchThrough((TEdge)edge))
                 return (TDataFlow)edge.Source.DataFlow;
 
-            ((IDataFlowOperations)analysis.DataFlowOperations).Copy(tmpDataFlow, edge.Source.DataFlow);
+            analysis.DataFlowOperations.Copy(tmpDataFlow, edge.Source.DataFlow);
             // A false result means the edge cannot be taken with this flow, so it adds nothing to
             // the merge.
             if (!analysis.BranchThrough(tmpDataFlow, (TEdge)edge))

@@ -102,9 +102,9 @@ namespace PHP.ControlFlow.Framework.PointsTo
 
                 // The cast is safe only because CanBeLValue was checked just above; any other
                 // var-like construct yields null here and falls back to marking all bits.
-                DirectLocalVarInfo md = GetVarLikeConstructInfo((VarLikeConstructUse)x) as DirectLocalVarInfo;
-                if (md != null)
-                    value[md.GetVarIndex(this.routineContext)] = true;
+                DirectLocalVarInfo varInfo = GetVarLikeConstructInfo((VarLikeConstructUse)x) as DirectLocalVarInfo;
+                if (varInfo != null)
+                    value[varInfo.GetVarIndex(this.routineContext)] = true;
                 else
                     return SetAllBits(value);
 

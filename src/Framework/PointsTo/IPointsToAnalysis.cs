@@ -32,7 +32,7 @@ namespace PHP.ControlFlow.Framework.PointsTo
 
         /// <summary>
         /// Returns true if the variable can be a pointer i.e., if referenced assignment 
-        /// 'alias = &variable' must be authorized.
+        /// 'alias = &amp;variable' must be authorized.
         /// </summary>
         bool CanBePointer(int varIdx, RoutineContext routineContext);
 

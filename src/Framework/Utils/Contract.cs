@@ -11,7 +11,7 @@ namespace PHP.ControlFlow.Framework.Utils
 {
     /// <summary>
     /// Static class contains specific methods for asserting contracts and other conditions in the program.
-    /// In release mode calls of these methods will be disappeard.
+    /// In release mode calls of these methods disappear.
     /// </summary>
     public static class Contract
     {

@@ -10,7 +10,7 @@ namespace PHP.ControlFlow.Framework.DefUse
     /// definition, joined by union. A block passes on what reaches it, less the earlier definitions
     /// of each variable it surely defines, plus its own definitions.
     /// </summary>
-    internal sealed class DefUseDataFlowOperations : BitVectorAnalysis<BasicBlock>
+    internal sealed class DefUseAnalysis : BitVectorAnalysis<BasicBlock>
     {
         private readonly DefUseRoutineContext ctx;
         private readonly Dictionary<BasicBlock, List<int>> blockDefinitions;
@@ -18,7 +18,7 @@ namespace PHP.ControlFlow.Framework.DefUse
 
         /// <param name="blockDefinitions">Per block, the positions of its definitions in the order in which they run.</param>
         /// <param name="parametersCount">The parameters' definitions are the first ones.</param>
-        public DefUseDataFlowOperations(DefUseRoutineContext ctx, Dictionary<BasicBlock, List<int>> blockDefinitions, int parametersCount)
+        public DefUseAnalysis(DefUseRoutineContext ctx, Dictionary<BasicBlock, List<int>> blockDefinitions, int parametersCount)
             : base(ctx.Definitions.Count, MeetOperationType.Union)
         {
             this.ctx = ctx;
