@@ -75,16 +75,16 @@ namespace PHP.ControlFlow.Framework.Tables
 		public static RoutineReference GetIRoutineTypesInfo(this FunctionCall call)
 		{
 			// Calls that were never resolved have no stored reference.
-			var routineTypesInfo = call.GetProperty<RoutineReference>();
-			if (routineTypesInfo != null) return routineTypesInfo;
+			var reference = call.GetProperty<RoutineReference>();
+			if (reference != null) return reference;
 			// Callers never receive null: a fresh reference to the shared unknown routine is built
 			// on each call, and it is not stored back on the call.
 			return new RoutineReference(UnknownRoutineTypesInfo.Instance, true);
 		}
 
-		public static void SetIRoutineTypesInfo(this FunctionCall call, RoutineReference typesInfo)
+		public static void SetIRoutineTypesInfo(this FunctionCall call, RoutineReference reference)
 		{
-			call.Properties.SetProperty<RoutineReference>(typesInfo);
+			call.Properties.SetProperty<RoutineReference>(reference);
 		}
 
 		#endregion

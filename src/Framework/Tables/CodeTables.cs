@@ -39,7 +39,7 @@ namespace PHP.ControlFlow.Framework.Tables
             };
         }
 
-        #region ICodeTablesProducer Members
+        #region Inspection
 
         public IEnumerable<FileInfo>/*!*/ Files { get { return this.files.Values; } }
 
@@ -89,7 +89,7 @@ namespace PHP.ControlFlow.Framework.Tables
 
         #endregion
 
-        #region ICodeTablesRepresenter Members
+        #region Code update
 
         /// <summary>
         /// The new file's declarations are added to the tables before the old file's are removed.
@@ -219,9 +219,9 @@ namespace PHP.ControlFlow.Framework.Tables
                 this.Types.Add(x.Name.GetQualifiedName(x.Namespace), x);
                 CurrentFile.Types.Add(x);
 
-                foreach (FieldDeclList field in x.Members.OfType<FieldDeclList>())
+                foreach (FieldDeclList fieldList in x.Members.OfType<FieldDeclList>())
                 {
-                    foreach (FieldDecl decl in field.Fields)
+                    foreach (FieldDecl decl in fieldList.Fields)
                     {
                         decl.SetFileInfo(this.CurrentFile);
                     }

@@ -112,7 +112,7 @@ namespace PHP.ControlFlow.Framework.Tables
 					var tag = fdlFound.PHPDoc.GetElement<PHPDocBlock.TypeVarDescTag>();
 					if (tag != null)
 					{
-						var ctx2 = new PHPDocContext(
+						var phpDocCtx = new PHPDocContext(
 							type.SourceUnit.Aliases,
 							type.Namespace.GetName(),
 							this.settings.ImplicitNullTypes,
@@ -120,7 +120,7 @@ namespace PHP.ControlFlow.Framework.Tables
 							type.GetQualifiedName(),
 							true,
 							true);
-						expectedType = tag.GetExTypeInfoData(ctx2);
+						expectedType = tag.GetExTypeInfoData(phpDocCtx);
 
 						// One doc tag covers the whole declaration list, so its type is given to
 						// the sibling fields too.

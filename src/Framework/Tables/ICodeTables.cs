@@ -4,7 +4,6 @@ using System.Linq;
 using PHP.Core;
 using PHP.Core.AST;
 using PHP.ControlFlow.Framework.PointsTo;
-using VarIdxDict = System.Collections.Generic.Dictionary<PHP.Core.Text.Span, int>;
 
 namespace PHP.ControlFlow.Framework.Tables
 {

@@ -93,7 +93,7 @@ namespace PHP.ControlFlow.Framework.Tables
             {
                 // A static declaration numbers its variable as static only on first sight. If the
                 // name was already seen as a parameter or local, it keeps that category.
-                if (IsNew(x.Variable.VarName, x.Span))
+                if (AddIfNew(x.Variable.VarName, x.Span))
                 {
                     StaticVars.Add(x.Variable.VarName);
                 }
@@ -106,7 +106,7 @@ namespace PHP.ControlFlow.Framework.Tables
                     DirectVarUse dv = v as DirectVarUse;
                     // Only plain variable names in a global statement are collected; indirect
                     // names are skipped.
-                    if (dv != null && IsNew(dv.VarName, dv.Span))
+                    if (dv != null && AddIfNew(dv.VarName, dv.Span))
                     {
                         GlobalVars.Add(dv.VarName);
                     }
@@ -161,7 +161,7 @@ namespace PHP.ControlFlow.Framework.Tables
             /// <param name="varName"></param>
             /// <param name="pos"></param>
             /// <returns>True if the variable is added for the first time</returns>
-            private bool IsNew(VariableName varName, Span pos)
+            private bool AddIfNew(VariableName varName, Span pos)
             {
                 // The first occurrence decides both the category and the recorded position of a
                 // variable.
@@ -184,7 +184,7 @@ namespace PHP.ControlFlow.Framework.Tables
 
             private void AddLocalVariable(LangElement x, VariableName name)
             {
-                if (IsNew(name, x.Span))
+                if (AddIfNew(name, x.Span))
                 {
                     LocalVars.Add(name);
                 }
@@ -527,7 +527,7 @@ namespace PHP.ControlFlow.Framework.Tables
             // All variables found in global code are globals, which leaves the local range empty.
             result.localVariablesIndexStart = (ushort)result.varNameToIndex.Count;
             // Set after the shared Create, so flags are unset while that method runs.
-            result.flags = (Flags)(byte)((byte)InitFlags(settings) | (byte)Flags.IsGlobalCode);
+            result.flags = InitFlags(settings) | Flags.IsGlobalCode;
             return result;
         }
 
@@ -548,7 +548,7 @@ namespace PHP.ControlFlow.Framework.Tables
                 method.PHPDoc, NameUtils.GetTypeRef(type));
             result.RoutinePosition = method.Span;
             result.Body = method.Body;
-            result.flags = (Flags)(byte)((byte)InitFlags(settings) | (byte)Flags.IsMethod);
+            result.flags = InitFlags(settings) | Flags.IsMethod;
             return result;
         }
 
@@ -568,7 +568,7 @@ namespace PHP.ControlFlow.Framework.Tables
                 func.Body, settings, new RoutineDecl(func, null), typeTables, phpDocCtx, func.PHPDoc);
             result.RoutinePosition = func.Span;
             result.Body = func.Body;
-            result.flags = (Flags)(byte)((byte)InitFlags(settings) | (byte)Flags.IsFunction);
+            result.flags = InitFlags(settings) | Flags.IsFunction;
             return result;
         }
 
@@ -775,16 +775,16 @@ namespace PHP.ControlFlow.Framework.Tables
                     types.Add(td);
                     ITypeInfo definedType = typeTables.GetType(td.QualifiedName);
                     // The variable itself always has DirectTypeRef, no ExTypeInfo
-                    var thisValueInfo = ExTypeInfoData.Create(null, new DirectTypeRef[] { td }, false, definedType == null || !definedType.IsSealed);
+                    var paramTypeInfo = ExTypeInfoData.Create(null, new DirectTypeRef[] { td }, false, definedType == null || !definedType.IsSealed);
 
-                    parameterTypeExTypeInfos.Add(thisValueInfo);
+                    parameterTypeExTypeInfos.Add(paramTypeInfo);
                 }
                 else if (tag != null)
                 {
                     // Processing $x from "@param TYPE1|TYPE2 $x description"
-                    var thisValueInfo = PHPDocHelper.GetExTypeInfoData(tag, phpDocCtx);
+                    var paramTypeInfo = PHPDocHelper.GetExTypeInfoData(tag, phpDocCtx);
 
-                    parameterTypeExTypeInfos.Add(thisValueInfo);
+                    parameterTypeExTypeInfos.Add(paramTypeInfo);
                     foreach (var t in parameterTypeExTypeInfos.Last().Types)
                     {
                         types.Add(t);

@@ -228,9 +228,7 @@ namespace PHP.ControlFlow.Framework.Tables
                 if (this.mandatoryParamsCount == byte.MaxValue)
                 {
                     this.mandatoryParamsCount = 0;
-                    Signature routineSignature = this.Signature;
-
-                    foreach (FormalParam param in routineSignature.FormalParams)
+                    foreach (FormalParam param in this.Signature.FormalParams)
                     {
                         // Counting stops at the first parameter with a default value. Later
                         // parameters count as optional even if they have no default. For example,

@@ -38,10 +38,10 @@ namespace PHP.ControlFlow.Framework.Tables
 		{
 			foreach (var table in this.tables)
 			{
-				IRoutineTypesInfo util = table.GetFunctionTypesInfo(ctx, name, parametersCount);
-				if (util != null)
+				IRoutineTypesInfo typesInfo = table.GetFunctionTypesInfo(ctx, name, parametersCount);
+				if (typesInfo != null)
 				{
-					return util;
+					return typesInfo;
 				}
 			}
 

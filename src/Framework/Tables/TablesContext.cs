@@ -75,8 +75,7 @@ namespace PHP.ControlFlow.Framework.Tables
 		{
 			get
 			{
-				RoutineDecl decl = this.RoutineDecl;
-				if (!decl.IsMethod)
+				if (!this.RoutineDecl.IsMethod)
 				{
 					// Functions and global code have no self type and give the default name.
 					return default(QualifiedName);

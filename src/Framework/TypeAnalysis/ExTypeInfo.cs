@@ -44,14 +44,14 @@ namespace PHP.ControlFlow.Framework.TypeAnalysis
             // The enum must have byte as its underlying type, or the unboxing cast throws inside
             // the type initializer. Bits 0 up to this value hold type codes. The type-hint flag,
             // the includes-subclasses flag and one bit per context class follow. With a highest
-            // code of 20, the hint is bit 21 and the subclasses flag bit 22. Classes then start at
-            // bit 23, leaving room for 41 of them.
+            // code of 14, the hint is bit 15 and the subclasses flag bit 16. Classes then start at
+            // bit 17, leaving room for 47 of them.
             PhpTypeCodeHighestValue = Enum.GetValues(typeof(PhpTypeCode)).Cast<byte>().Max();
 
             TypeCodesAndFlagsPartIndex = PhpTypeCodeHighestValue + 1;
             TypeHintTypeCodeShift = PhpTypeCodeHighestValue + 1;
-            TypeHintTypeCodeMask = 1ul << (int)TypeHintTypeCodeShift;
-            IncludesSubclassesMask = 1ul << (int)(PhpTypeCodeHighestValue + 2);
+            TypeHintTypeCodeMask = 1ul << TypeHintTypeCodeShift;
+            IncludesSubclassesMask = 1ul << (PhpTypeCodeHighestValue + 2);
             StartOfTypeRefsIndex = PhpTypeCodeHighestValue + 3;
 
             for (int i = 0; i < StartOfTypeRefsIndex; i++)
@@ -85,14 +85,12 @@ namespace PHP.ControlFlow.Framework.TypeAnalysis
 
         public static ExTypeInfo GetTypeInfo(PhpTypeCode typeCode)
         {
-            var info = new ExTypeInfo(0ul).AddTypeCode(typeCode);
-            return info;
+            return new ExTypeInfo(0ul).AddTypeCode(typeCode);
         }
 
         public static ExTypeInfo GetTypeInfo(PhpTypeCode typeCode1, PhpTypeCode typeCode2)
         {
-            var info = new ExTypeInfo(0ul).AddTypeCode(typeCode1).AddTypeCode(typeCode2);
-            return info;
+            return new ExTypeInfo(0ul).AddTypeCode(typeCode1).AddTypeCode(typeCode2);
         }
 
         public static ExTypeInfo GetTypeInfo(params PhpTypeCode[] typeCodes)
@@ -109,8 +107,7 @@ namespace PHP.ControlFlow.Framework.TypeAnalysis
 
         public static ExTypeInfo GetTypeInfo(TypeRef type, TypeInfoContext context)
         {
-            var info = new ExTypeInfo(0ul).AddType(type, context);
-            return info;
+            return new ExTypeInfo(0ul).AddType(type, context);
         }
 
         [Conditional("DEBUG")]
@@ -152,7 +149,7 @@ namespace PHP.ControlFlow.Framework.TypeAnalysis
             {
                 for (int i = 0; i <= PhpTypeCodeHighestValue; i++)
                 {
-                    if (i != 14 && data.GetUnchecked(i))
+                    if (i != GetTypeCodeIndex(PhpTypeCode.Unknown) && data.GetUnchecked(i))
                         yield return (PhpTypeCode)i;
                 }
             }
@@ -205,7 +202,7 @@ namespace PHP.ControlFlow.Framework.TypeAnalysis
 
         public bool IsOfType(PhpTypeCode typeCode)
         {
-            return data.ShiftLeftEqualsTo(GetTypeCodeMask(typeCode), 64 - TypeCodesAndFlagsPartIndex);
+            return data.ShiftLeftEqualsTo(GetTypeCodeMask(typeCode), Fixed64BitVector.Size - TypeCodesAndFlagsPartIndex);
         }
 
         public bool IsOfType(TypeRef type, TypeInfoContext context)
@@ -391,20 +388,17 @@ namespace PHP.ControlFlow.Framework.TypeAnalysis
         {
             var ret = data;
             ret[TypeHintTypeCodeShift] = true;
-            var info = new ExTypeInfo(ret);
-            return info;
+            return new ExTypeInfo(ret);
         }
 
         public ExTypeInfo AddTypeCode(PhpTypeCode typeCode)
         {
-            var data = this.data; data[GetTypeCodeIndex(typeCode)] = true; var ret = new ExTypeInfo(data);
-            return ret;
+            var data = this.data; data[GetTypeCodeIndex(typeCode)] = true; return new ExTypeInfo(data);
         }
 
         public ExTypeInfo RemoveTypeCode(PhpTypeCode typeCode)
         {
-            var data = this.data; data[GetTypeCodeIndex(typeCode)] = false; var ret = new ExTypeInfo(data);
-            return ret;
+            var data = this.data; data[GetTypeCodeIndex(typeCode)] = false; return new ExTypeInfo(data);
         }
 
         public ExTypeInfo AddType(TypeRef type, TypeInfoContext context)
@@ -419,8 +413,7 @@ namespace PHP.ControlFlow.Framework.TypeAnalysis
             // mismatch checks rely on it.
             data[GetTypeCodeIndex(PhpTypeCode.Object)] = true;
             data[GetTypeIndex(type, context)] = true;
-            var ret = new ExTypeInfo(data);
-            return ret;
+            return new ExTypeInfo(data);
         }
 
         internal ExTypeInfo AddType(int typeIndex)
@@ -428,8 +421,7 @@ namespace PHP.ControlFlow.Framework.TypeAnalysis
             var data = this.data;
             // Only the class bit is set here, and the Object code is left as it is.
             data[StartOfTypeRefsIndex + typeIndex] = true;
-            var ret = new ExTypeInfo(data);
-            return ret;
+            return new ExTypeInfo(data);
         }
 
         public ExTypeInfo RemoveSubclasses(TypeRef type, TypeInfoContext context, ITypeTables typeTables)
@@ -460,8 +452,7 @@ namespace PHP.ControlFlow.Framework.TypeAnalysis
                 }
             }
 
-            var ret = new ExTypeInfo(data);
-            return ret;
+            return new ExTypeInfo(data);
         }
 
         public static ExTypeInfo GetSubclasses(TypeRef type, TypeInfoContext context, ITypeTables typeTables)
@@ -483,8 +474,7 @@ namespace PHP.ControlFlow.Framework.TypeAnalysis
             ret[GetTypeCodeIndex(PhpTypeCode.Object)] = true;
             ret.AddMask(IncludesSubclassesMask);
 
-            var info = new ExTypeInfo(ret);
-            return info;
+            return new ExTypeInfo(ret);
         }
 
         public ExTypeInfo AddIncludesSubclassesFlag(TypeInfoContext context, ITypeTables typeTables = null)
@@ -500,8 +490,7 @@ namespace PHP.ControlFlow.Framework.TypeAnalysis
             if (typeTables != null)
                 data = AddKnownSubclasses(context, typeTables, data);
 
-            var ret = new ExTypeInfo(data);
-            return ret;
+            return new ExTypeInfo(data);
         }
 
         public ExTypeInfo RemoveIncludeSubclassesFlag()
@@ -511,8 +500,7 @@ namespace PHP.ControlFlow.Framework.TypeAnalysis
 
             var data = this.data;
             data.RemoveMask(IncludesSubclassesMask);
-            var ret = new ExTypeInfo(data);
-            return ret;
+            return new ExTypeInfo(data);
         }
 
         public ExTypeInfo Merge(ExTypeInfo other, bool uninitializedIsNull = false)
@@ -540,8 +528,7 @@ namespace PHP.ControlFlow.Framework.TypeAnalysis
 
             var ret = data;
             ret.Union(other.data);
-            var info = new ExTypeInfo(ret);
-            return info;
+            return new ExTypeInfo(ret);
         }
 
         public ExTypeInfo Intersection(ExTypeInfo other, TypeInfoContext ctx, ITypeTables tables)
@@ -576,8 +563,7 @@ namespace PHP.ControlFlow.Framework.TypeAnalysis
 
             mine.Intersection(theirs);
 
-            var info = new ExTypeInfo(mine);
-            return info;
+            return new ExTypeInfo(mine);
         }
 
         public ExTypeInfo Difference(ExTypeInfo subtract)
@@ -592,8 +578,7 @@ namespace PHP.ControlFlow.Framework.TypeAnalysis
 
             var data = this.data;
             data.Difference(subtract.data);
-            var info = new ExTypeInfo(data);
-            return info;
+            return new ExTypeInfo(data);
         }
 
         public ExTypeInfo ToDifferentContext(TypeInfoContext oldContext, TypeInfoContext newContext)
@@ -627,8 +612,7 @@ namespace PHP.ControlFlow.Framework.TypeAnalysis
                 }
             }
 
-            var info = new ExTypeInfo(data);
-            return info;
+            return new ExTypeInfo(data);
         }
 
         internal Fixed64BitVector GetData()
@@ -691,7 +675,7 @@ namespace PHP.ControlFlow.Framework.TypeAnalysis
             // Only the unqualified name in the global namespace matches.
             var qname = t.QualifiedName;
 
-            return qname.Name.Equals("Closure") && t.QualifiedName.Namespaces.Length == 0;
+            return qname.Name.Equals("Closure") && qname.Namespaces.Length == 0;
         }
 
         public bool Equals(ExTypeInfo other)

@@ -101,13 +101,13 @@ namespace PHP.ControlFlow.Framework.TypeAnalysis
 
             foreach (var typeName in typeNames)
             {
-                PhpTypeCode[] buffer;
-                if (typeCodeMap.TryGetValue(typeName, out buffer))
+                PhpTypeCode[] mappedCodes;
+                if (typeCodeMap.TryGetValue(typeName, out mappedCodes))
                 {
-                    codes.AddRange(buffer);
+                    codes.AddRange(mappedCodes);
                     // The "object" entry starts with UnknownObject. After it, later plain class
                     // names are skipped and at the end any gathered class references are dropped.
-                    if (buffer.Length > 0 && buffer[0] == PhpTypeCode.UnknownObject)
+                    if (mappedCodes.Length > 0 && mappedCodes[0] == PhpTypeCode.UnknownObject)
                         ignoreTypes = true;
                 }
                 else if (typeName.EndsWith("[]", StringComparison.Ordinal))

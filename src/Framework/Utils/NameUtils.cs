@@ -7,7 +7,6 @@ using PHP.Core.AST;
 using PHP.Core.Text;
 using PHP.ControlFlow.Framework.AST;
 using PHP.ControlFlow.Framework.TypeAnalysis;
-using PhpTypeCode = PHP.ControlFlow.Framework.TypeAnalysis.PhpTypeCode;
 
 namespace PHP.ControlFlow.Framework.Utils
 {
