@@ -168,8 +168,7 @@ namespace PHP.ControlFlow.Analyses
             // The instance is not kept; constructing it is the step needed before re-analysis, and
             // removing it changes what Reanalyze sees.
             new TablesContext(routine, routine.GenericRoutineDecl.GetFileInfo(), null);
-            var result = analysesRunner.Reanalyze(block, lastStmtToAnalyzeIndex, additionalStatement, context, TypeTables);
-            return result;
+            return analysesRunner.Reanalyze(block, lastStmtToAnalyzeIndex, additionalStatement, context, TypeTables);
         }
     }
 }

@@ -118,9 +118,7 @@ namespace PHP.ControlFlow.Analyses
         }
 
         protected override void VisitVarLikeConstruct(VarLikeConstructUse x, VarLikeConstructInfo varLikeConstructInfo, VarUseContext ctx) {
-            VarLikeConstructInfo lValueInfo = varLikeConstructInfo;
-
-            DirectLocalVarInfo directLocalVarInfo = lValueInfo as DirectLocalVarInfo;
+            DirectLocalVarInfo directLocalVarInfo = varLikeConstructInfo as DirectLocalVarInfo;
             // Only plain local variables carry tracked values. Fields, array items and indirect
             // names leave the expression without a value.
             if (directLocalVarInfo == null)
@@ -134,8 +132,6 @@ namespace PHP.ControlFlow.Analyses
         {
             for(int index = 0; index < parameters.Count; index++)
             {
-                ActualParam actualParam = parameters[index];
-
                 if (parametersVarUseInfos[index] != null)
                 {                    
                     // A hint cannot say how parameters are passed, so any variable argument is

@@ -130,12 +130,12 @@ namespace PHP.ControlFlow.Analyses
 			// class does not, so the test cannot be decided.
 			if (typeInfo.IsObject && typeInfo.IncludesSubclasses)
 			{
-				var typeHintInfo = Tables.GetType(x.ClassNameRef, RoutineContext.GetSelfType());
-				if (typeHintInfo.IsInterface)
+				var classInfo = Tables.GetType(x.ClassNameRef, RoutineContext.GetSelfType());
+				if (classInfo.IsInterface)
 					return;
 			}
 
-			var xValue = (object)ExpressionValue.NotAConstant;
+			var xValue = ExpressionValue.NotAConstant;
 			if (typeInfo.IsObject)
 			{
 				var subclasses = ExTypeInfo.GetSubclasses(
@@ -163,8 +163,8 @@ namespace PHP.ControlFlow.Analyses
 		protected override void VisitConditionalJoinPointResultExpression(
 			PhilConditionalJoinPoint joinPoint, Expression resultExpr)
 		{
-			var truePart = joinPoint.Conditional.FalseExpr.Element as Expression;
-			var falsePart = joinPoint.Conditional.TrueExpr.Element as Expression;
+			var truePart = joinPoint.Conditional.TrueExpr.Element as Expression;
+			var falsePart = joinPoint.Conditional.FalseExpr.Element as Expression;
 
 			if (truePart == null || falsePart == null)
 				return;
@@ -395,7 +395,7 @@ namespace PHP.ControlFlow.Analyses
                     return ExpressionValue.NotAConstant;
 				case Operations.Mod:
 					return DoOp<int>(leftVal, rightVal,
-						(a, b) => b != 0 ? (object)(a % b) : ExpressionValue.NotAConstant);
+						(a, b) => b != 0 ? a % b : ExpressionValue.NotAConstant);
 				default:
 					return ExpressionValue.NotAConstant;
 			}

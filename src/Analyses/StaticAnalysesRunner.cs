@@ -73,10 +73,10 @@ namespace PHP.ControlFlow.Analyses
 
                 FlowGraphTypeAnalysis.Analyze(ctx, tables, typeAnalysisSettings);
                 exprEvaluator.VisitFlowGraph(ctx.FlowGraph);
-                var bla = ctx.FlowGraph.RemoveDeadCode(ctx.RoutineTypesInfo.RoutineDecl, warningSink);
-                removedNodes |= bla;
+                var removedByTypeAnalysis = ctx.FlowGraph.RemoveDeadCode(ctx.RoutineTypesInfo.RoutineDecl, warningSink);
+                removedNodes |= removedByTypeAnalysis;
 
-                log.WriteLine("Analyzing {0} - type analysis, dead code removed {1}", ctx.RoutineTypesInfo.RoutineDecl, bla);
+                log.WriteLine("Analyzing {0} - type analysis, dead code removed {1}", ctx.RoutineTypesInfo.RoutineDecl, removedByTypeAnalysis);
 
             } while (removedNodes);
 
@@ -121,7 +121,7 @@ namespace PHP.ControlFlow.Analyses
 
         public override RoutineContext.AddedData Reanalyze(BasicBlock block, int lastStmtToAnalyzeIndex, Statement additionalStatement, RoutineContext context, ITypeTables typeTables)
         {
-            var addedDat = context.AddStatements(new[] { additionalStatement });
+            var addedData = context.AddStatements(new[] { additionalStatement });
             var typeAnalysis = new FlowGraphTypeAnalysis(context, typeTables, typeAnalysisSettings);
             PhilVisitor.Preprocess(additionalStatement, context);
             typeAnalysis.AddStatementAndAnalyze<TypesDataFlow>(block, lastStmtToAnalyzeIndex, additionalStatement);
@@ -140,7 +140,7 @@ namespace PHP.ControlFlow.Analyses
                 if (warning.Span.OverlapsWith(additionalStatement.Span) && (warning.WarningType != AnalysisWarnings.NoExitPoint || !context.IsGlobalCode))
                     warningSink.Report(warning);
             }
-            return addedDat;
+            return addedData;
         }
 
         private bool GetIgnoreUnusedParams(RoutineContext ctx, ITypeTables tables)

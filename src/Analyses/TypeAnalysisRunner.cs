@@ -42,13 +42,13 @@ namespace PHP.ControlFlow.Analyses
         {
             // The statement is registered in the context and preprocessed before type analysis so
             // that analysis can see its variables.
-            var addedDat = context.AddStatements(new[] { additionalStatement });
+            var addedData = context.AddStatements(new[] { additionalStatement });
             PhilVisitor.Preprocess(additionalStatement, context);
             var typeAnalysis = GetTypeAnalysis(context, typeTables);
             // Only statements up to lastStmtToAnalyzeIndex in the block are taken into account
             // before the added statement.
             typeAnalysis.AddStatementAndAnalyze<TypesDataFlow>(block, lastStmtToAnalyzeIndex, additionalStatement);
-            return addedDat;
+            return addedData;
         }
     }
 }

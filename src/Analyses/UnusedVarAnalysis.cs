@@ -4,7 +4,6 @@ using PHP.ControlFlow.Framework;
 using PHP.ControlFlow.Framework.Tables;
 using PHP.ControlFlow.Framework.Phil;
 using PHP.Core.AST;
-using AST = PHP.Core.AST;
 using PHP.ControlFlow.Framework.AST;
 using PHP.Core;
 

@@ -81,7 +81,7 @@ namespace PHP.ControlFlow.Analyses.TypeAnalysis
             }
             else if (x is DirectFcnCall)
             {
-                return VisitDirectFncCall(negated, (DirectFcnCall)x);
+                return VisitDirectFcnCall(negated, (DirectFcnCall)x);
             }
             // "!e" is handled by flipping the polarity and recursing, so "!!e" refines like "e".
             if (unEx != null && x.Operation == Operations.LogicNegation)
@@ -205,7 +205,7 @@ namespace PHP.ControlFlow.Analyses.TypeAnalysis
             }
         }
 
-        private bool VisitDirectFncCall(bool negated, DirectFcnCall x)
+        private bool VisitDirectFcnCall(bool negated, DirectFcnCall x)
         {
             // Only the first argument is narrowed; the call is assumed to have at least one.
             var use = x.CallSignature.Parameters[0].Expression as VarLikeConstructUse;
@@ -215,9 +215,9 @@ namespace PHP.ControlFlow.Analyses.TypeAnalysis
             // test for) refine anything.
             if (IntrinsicFunctions.TypeIntrinsic.TryGetValue(x.QualifiedName, out info))
             {
-                var integ = use.GetVarLikeConstructInfo();
-                if (integ is ArrayAccessUseInfo) return true;
-                foreach (var idx in integ.GetMustReferenceVars(GetStatementContext(), false))
+                var varLikeConstruct = use.GetVarLikeConstructInfo();
+                if (varLikeConstruct is ArrayAccessUseInfo) return true;
+                foreach (var idx in varLikeConstruct.GetMustReferenceVars(GetStatementContext(), false))
                 {
                     var original = DataFlow.GetTypeInfo(idx, false);
                     if (negated)

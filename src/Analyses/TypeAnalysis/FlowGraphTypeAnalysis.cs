@@ -23,7 +23,7 @@ namespace PHP.ControlFlow.Analyses.TypeAnalysis
             evaluator = new PhilTypesEvaluator(routineContext, typeTables, settings);
             // Branch refinement always ignores type hints here, so a failed check against a hinted
             // type never prunes a path.
-            branchEvaluator = new FastTypesBranchEvaluator(routineContext, typeTables, @ignoreTypeHintFlag: true);
+            branchEvaluator = new FastTypesBranchEvaluator(routineContext, typeTables, ignoreTypeHintFlag: true);
         }
 
         public bool AnnotateBasicBlocks
@@ -71,16 +71,15 @@ namespace PHP.ControlFlow.Analyses.TypeAnalysis
         public override TypesDataFlow GetStartNodeInitialFlow()
         {
             var toReturn = GetEmptyDataFlow();
-            var ctx = this.routineContext;
-            var htInfo = this.routineContext.RoutineTypesInfo;
-            var parameters = htInfo.Signature.FormalParams;
+            var typesInfo = this.routineContext.RoutineTypesInfo;
+            var parameters = typesInfo.Signature.FormalParams;
             // Formal parameters occupy the first variable indices, in declaration order.
             for (int i = 0; i < parameters.Length; i++)
             {
-                toReturn.SetTypeInfo(i, htInfo.GetParamTypeInfo(i, routineContext.TypeInfoContext));
+                toReturn.SetTypeInfo(i, typesInfo.GetParamTypeInfo(i, routineContext.TypeInfoContext));
             }
 
-            var statics = ctx.GetStaticVariables();
+            var statics = routineContext.GetStaticVariables();
             foreach (var idx in statics)
             {
                 // Static variables keep values between calls, so on entry their type is unknown.

@@ -66,12 +66,12 @@ namespace PHP.ControlFlow.Analyses.TypeAnalysis
 		{
 			// Declarations are normally handled during branch analysis, which does not run here,
 			// so they are preprocessed first.
-			PhilVisitor.Preprocess(code, routineContext); // since we don't run branch analysis, we must handle declares here.
+			PhilVisitor.Preprocess(code, routineContext);
 			var emptyFlow = GetEmptyFlow();
-			var traversor = new GraphLessAnalysisVisitor<GraphLessTypesFlow>(dfOperationsAdapter, emptyFlow, analysis);
+			var traverser = new GraphLessAnalysisVisitor<GraphLessTypesFlow>(dfOperationsAdapter, emptyFlow, analysis);
 			// The traversal starts from a copy so the empty flow stays unchanged until that copy
 			// writes.
-			traversor.Analyze(code, emptyFlow.CreateCopy());
+			traverser.Analyze(code, emptyFlow.CreateCopy());
 		}
 
 		public void Analyze(IList<Statement> code)
@@ -80,8 +80,8 @@ namespace PHP.ControlFlow.Analyses.TypeAnalysis
 			// list are already known.
 			foreach (var x in code) PhilVisitor.Preprocess(x, routineContext);
 			var emptyFlow = GetEmptyFlow();
-			var traversor = new GraphLessAnalysisVisitor<GraphLessTypesFlow>(dfOperationsAdapter, emptyFlow, analysis);
-			traversor.Analyze(code, emptyFlow.CreateCopy());
+			var traverser = new GraphLessAnalysisVisitor<GraphLessTypesFlow>(dfOperationsAdapter, emptyFlow, analysis);
+			traverser.Analyze(code, emptyFlow.CreateCopy());
 		}
 
 		private GraphLessTypesFlow GetEmptyFlow()

@@ -20,8 +20,7 @@ namespace PHP.ControlFlow.Analyses.TypeAnalysis
         ExTypeInfo GetTypeInfo(int varIdx, bool lValueCtx = false);
 
         /// <summary>
-        /// Comment it the same way as Clear below: both reset the flow. Only Clear is documented as
-        /// meaning no knowledge.
+        /// Marks all variables with AnyType type info.
         /// </summary>
         void KillAll();
 

@@ -210,7 +210,6 @@ namespace PHP.ControlFlow.Analyses.TypeAnalysis
             // Handle out parameters
             for (int i = 0; i < parameters.Count; i++)
             {
-                ActualParam parameter = parameters[i];
                 VarLikeConstructInfo varUseInfo = parametersVarUseInfos[i];
 
                 // NOT variable or invalid name index : also covers $this passed by ref

@@ -11,7 +11,7 @@ using System.Linq;
 namespace PHP.ControlFlow.Analyses.TypeAnalysis
 {
     /// <summary>
-    /// Discovers warnings in a PhpRoutineInfo.
+    /// Discovers warnings in a routine.
     /// </summary>
     public class PhilWarningsDiscoverer : RPhilVisitor
     {

@@ -10,17 +10,17 @@ namespace PHP.ControlFlow.Analyses.TypeAnalysis
     {
         public static void Check(RoutineContext ctx, WarningAnalysisSettings settings, IWarningSink warningSink)
         {
-            ExTypeInfo tp = ctx.RoutineTypesInfo.ReturnTypeHint;
+            ExTypeInfo returnTypeHint = ctx.RoutineTypesInfo.ReturnTypeHint;
             // The check is skipped when there is no declared type, the type is any type, or the
             // type allows null, because then falling off the end is allowed.
-            if (tp.IsAnyType || tp.IsUninitialized || tp.HasTypeCode(PhpTypeCode.Null)) {
+            if (returnTypeHint.IsAnyType || returnTypeHint.IsUninitialized || returnTypeHint.HasTypeCode(PhpTypeCode.Null)) {
                 return;
             }
             var cfg = ctx.FlowGraph;
             // Whether a bare "return;" counts as returning depends on the declared type: object
             // types use the null setting, other types use the default-value setting.
-            var allowEmpty = settings.AssumeEmptyReturnReturnsDefaultValue && !tp.IsObject ||
-                settings.AssumeEmptyReturnReturnsNull && tp.IsObject;
+            var allowEmpty = settings.AssumeEmptyReturnReturnsDefaultValue && !returnTypeHint.IsObject ||
+                settings.AssumeEmptyReturnReturnsNull && returnTypeHint.IsObject;
 
             // Without an exit no path returns (NoExitPoint tells that); if the exit block itself
             // ends the routine, every path has returned.
@@ -33,7 +33,7 @@ namespace PHP.ControlFlow.Analyses.TypeAnalysis
                 if (!e.IsDeadEdge && !e.Source.IsDeadCode && !e.Source.EndsWithReturnOrExit(allowEmpty))
                 {
                     warningSink.Report(new Warning(AnalysisWarnings.NotAllPathsReturnForNonVoidFunction, 
-                        ctx.RoutineTypesInfo.RoutineDecl, ctx.RoutinePosition, ctx.RoutineTypesInfo.RoutineDecl.Name, tp.ToUserString(ctx.TypeInfoContext)));
+                        ctx.RoutineTypesInfo.RoutineDecl, ctx.RoutinePosition, ctx.RoutineTypesInfo.RoutineDecl.Name, returnTypeHint.ToUserString(ctx.TypeInfoContext)));
                     break;
                 }
             }
