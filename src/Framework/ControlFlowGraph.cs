@@ -17,7 +17,7 @@ namespace PHP.ControlFlow.Framework
 {
     /// <summary>
     /// Control flow graph that consists of basic blocks and edges between them.
-    /// It models the flow of PHP units (classes, intefaces, traits, routines)
+    /// It models the flow of PHP units (classes, interfaces, traits, routines)
     /// as well as the global code of source files.
     /// </summary>
 	[Serializable]
@@ -154,7 +154,7 @@ namespace PHP.ControlFlow.Framework
             }
 
             //get blocks that are unreachable
-            BasicBlock exit = null;
+            BasicBlock deadBlock = null;
             // Returns the number of blocks not reachable from start. After reordering, these
             // blocks sit at the end of the list, so they are taken off from the back.
             int deadBlocksNum = this.PostOrderNodes();
@@ -164,16 +164,16 @@ namespace PHP.ControlFlow.Framework
             //when taking blocks in the reverse post order
             while (deadBlocksNum > 0)
             {
-                exit = blocks.Last();
-                if (exit.Statements.Any() && warningSink != null)
+                deadBlock = blocks.Last();
+                if (deadBlock.Statements.Any() && warningSink != null)
                 {
                     // The warning points at the first statement of the dead block. Blocks with no
                     // statements are marked and removed without a warning.
-                    warningSink.Report(new Warning(AnalysisWarnings.DeadCode, routine.GetValueOrDefault(), exit.Statements.First().Span));
+                    warningSink.Report(new Warning(AnalysisWarnings.DeadCode, routine.GetValueOrDefault(), deadBlock.Statements.First().Span));
                 }
-                exit.IsDeadCode = true;
+                deadBlock.IsDeadCode = true;
                 if (deadBlocks == null) deadBlocks = new List<BasicBlock>();
-                deadBlocks.Add(exit);
+                deadBlocks.Add(deadBlock);
                 blocks.RemoveLast();
                 deadBlocksNum--;
             }
@@ -348,7 +348,7 @@ namespace PHP.ControlFlow.Framework
             public override void VisitElement(LangElement element)
             {
                 current.Statements.Add(element);
-                ConectToCacthes();
+                ConnectToCatches();
             }
 
             #endregion
@@ -463,25 +463,25 @@ namespace PHP.ControlFlow.Framework
                 // gets an edge from the end of the previous case body.
                 current = null;
                 
-                foreach (var i in x.SwitchItems)
+                foreach (var item in x.SwitchItems)
                 {
-                    BasicBlock caseExit = BasicBlock.Create(graph);
+                    BasicBlock caseBlock = BasicBlock.Create(graph);
 
-                    if (i is DefaultItem)
+                    if (item is DefaultItem)
                     {
-                        defaultCaseBlock = caseExit;
+                        defaultCaseBlock = caseBlock;
                         PinBlock(defaultCaseBlock);
                     }
 
                     if (current != null)
                     {
-                        FlowFromCurrent(caseExit, caseExit);
+                        FlowFromCurrent(caseBlock, caseBlock);
                     }
 
-                    PinBlock(caseExit);
-                    current = caseExit;
+                    PinBlock(caseBlock);
+                    current = caseBlock;
                     beginnings.Add(current);
-                    VisitStatementList(i.Statements);
+                    VisitStatementList(item.Statements);
                 }
 
                 if (current != null)
@@ -504,28 +504,28 @@ namespace PHP.ControlFlow.Framework
                 {
                     // Case tests follow the order of the items. The default item is skipped
                     // because it has no test.
-                    CaseItem casei = x.SwitchItems[index] as CaseItem;
-                    if(casei != null)
+                    CaseItem caseItem = x.SwitchItems[index] as CaseItem;
+                    if(caseItem != null)
                     {
-                        casei.CaseVal.VisitMe(this);
+                        caseItem.CaseVal.VisitMe(this);
 
 
-                        BasicBlock c = null;
+                        BasicBlock nextTest = null;
                          if(casesToProcess == 1)
                          {
-                             c = defaultCaseBlock ?? switchExit;
+                             nextTest = defaultCaseBlock ?? switchExit;
                          }
                          else
                          {
-                             c = BasicBlock.Create(graph);
+                             nextTest = BasicBlock.Create(graph);
                          }
 
-                         CaseBranchExpression cond = new CaseBranchExpression(casei.CaseVal,x.SwitchValue);
+                         CaseBranchExpression cond = new CaseBranchExpression(caseItem.CaseVal,x.SwitchValue);
                         // beginnings shares its index with SwitchItems, so each true edge goes to
                         // that item's body.
-                        BranchFromCurrent(cond, beginnings[index], c);
+                        BranchFromCurrent(cond, beginnings[index], nextTest);
 
-                        current = c;
+                        current = nextTest;
                         casesToProcess--;
                     }
                 }
@@ -782,10 +782,10 @@ namespace PHP.ControlFlow.Framework
 
                 body.VisitMe(this);
 
-                BreakAndContinueTargets pop = currentBreakTarget.Pop();
+                BreakAndContinueTargets targets = currentBreakTarget.Pop();
                 // Same rule as in VisitLoop: the continue block survives only if a continue
                 // reached it. The condition then follows it.
-                if (pop.ContinueTarget.Previous.Any())
+                if (targets.ContinueTarget.Previous.Any())
                 {
                     FlowFromCurrent(continueBlock, continueBlock);
                 }
@@ -809,10 +809,10 @@ namespace PHP.ControlFlow.Framework
                 }
                 else
                 {
-                    List<Expression> condel = new List<Expression>();
-                    condel.Add(x.CondExpr);
+                    List<Expression> condList = new List<Expression>();
+                    condList.Add(x.CondExpr);
 
-                    VisitLoop(null, condel, x.Body);
+                    VisitLoop(null, condList, x.Body);
                 }
             }
             
@@ -822,27 +822,27 @@ namespace PHP.ControlFlow.Framework
 
             public override void VisitTryStmt(TryStmt x)
             {
-                BasicBlock[] blocks = new BasicBlock[x.Catches != null ? x.Catches.Length : 0];
+                BasicBlock[] catchBlocks = new BasicBlock[x.Catches != null ? x.Catches.Length : 0];
 
                 bool hasGenericExceptionCatch = false;
-                for (int i = 0; i < blocks.Length; i++)
+                for (int i = 0; i < catchBlocks.Length; i++)
                 {
-                    blocks[i] = BasicBlock.Create(graph);
+                    catchBlocks[i] = BasicBlock.Create(graph);
                     // Only a catch of the unqualified name Exception counts as generic. It makes
                     // throws inside this try count as caught.
                     hasGenericExceptionCatch |= x.Catches[i].ClassName.QualifiedName.Equals(new QualifiedName(new Name("Exception"), Name.EmptyNames));
                 }
 
-                BasicBlock fin = null;
+                BasicBlock finallyBlock = null;
                 if(x.FinallyItem != null)
                 {
-                    fin = BasicBlock.Create(graph);
-                    PinBlock(fin);
+                    finallyBlock = BasicBlock.Create(graph);
+                    PinBlock(finallyBlock);
                 }
 
                 // Pushed only around the try statements, so elements in the catch and finally
                 // bodies do not get edges to this try's handlers.
-                currentTry.Push(new CatchesList(blocks, hasGenericExceptionCatch, fin));
+                currentTry.Push(new CatchesList(catchBlocks, hasGenericExceptionCatch, finallyBlock));
                 VisitStatementList(x.Statements);
                 currentTry.Pop();
 
@@ -851,7 +851,7 @@ namespace PHP.ControlFlow.Framework
                 {
                     // With a finally, the finally block is the join point where the catch bodies
                     // continue.
-                    exit = fin;
+                    exit = finallyBlock;
                     this.RemoveCurrentIfPossible();
                 }
                 else
@@ -860,10 +860,10 @@ namespace PHP.ControlFlow.Framework
                     FlowFromCurrent(exit, null);
                 }
 
-                for (int i = 0; i < blocks.Length; i++)
+                for (int i = 0; i < catchBlocks.Length; i++)
                 {
-                    current = blocks[i];
-                    //add importnat info from catch clause
+                    current = catchBlocks[i];
+                    //add important info from catch clause
                     current.Statements.Add(new CatchException(x.Catches[i]));
                     VisitStatementList(x.Catches[i].Statements);
                     FlowFromCurrent(exit, null);
@@ -1049,16 +1049,16 @@ namespace PHP.ControlFlow.Framework
     
             #region Graph Modifications
 
-            private void ConectToCacthes()
+            private void ConnectToCatches()
             {
                 if(currentTry.Any())
                 {
-                    foreach (CatchesList pair in currentTry)
+                    foreach (CatchesList tryHandlers in currentTry)
                     {
-                        pair.ConnectedToAllCacthes(current);
+                        tryHandlers.ConnectToAllCatches(current);
                         // Edges to handlers of outer tries are not added past a try that has a
                         // finally. Those handlers are reached through that finally.
-                        if (pair.HasFinally) break;
+                        if (tryHandlers.HasFinally) break;
                     }
                     //create disconnected node for the rest
                     BasicBlock b = BasicBlock.Create(graph);
@@ -1122,7 +1122,7 @@ namespace PHP.ControlFlow.Framework
 
             /// <summary>
             /// Creates a brand new basic block without any parents. This method is useful 
-            /// when we encounter certain statemets, after which the wrtiten code cannot be
+            /// when we encounter certain statements, after which the written code cannot be
             /// reached. An example are jumps, after which statements usually cannot be reached.
             /// </summary>
             private void CreateNewDisconnectedCurrent()
@@ -1276,7 +1276,7 @@ namespace PHP.ControlFlow.Framework
                     get { return FinallyBlock != null; }
                 }
 
-                public void ConnectedToAllCacthes(BasicBlock block)
+                public void ConnectToAllCatches(BasicBlock block)
                 {
                     foreach (BasicBlock b in CatchBlocks)
                     {

@@ -6,7 +6,6 @@ namespace PHP.ControlFlow.Framework.Phil {
     using PHP.Core;
     using PHP.ControlFlow.Framework.TypeAnalysis;
     using PHP.ControlFlow.Framework.Tables;
-    using ITypesSnapshot = PHP.ControlFlow.Analyses.TypeAnalysis.ITypesDataFlow;
     using PHP.ControlFlow.Framework.AST;
 
     /// <summary>
@@ -50,8 +49,7 @@ namespace PHP.ControlFlow.Framework.Phil {
                     {
                         // This reads the annotation set by the annotation pass, so it yields null
                         // if that pass has not yet visited this use.
-                        VarLikeConstructInfo info = varUse.GetVarLikeConstructInfo();
-                        lvalues[i] = info;
+                        lvalues[i] = varUse.GetVarLikeConstructInfo();
                     }
                     else
                     {
@@ -104,7 +102,7 @@ namespace PHP.ControlFlow.Framework.Phil {
         /// </summary>
         public ExTypeInfo GetExpectedTypeInfo(StatementContext ctx)
         {
-            return ExTypeInfo.GetTypeInfo(PHP.ControlFlow.Framework.TypeAnalysis.PhpTypeCode.PhpArray);
+            return ExTypeInfo.GetTypeInfo(PhpTypeCode.PhpArray);
         }
 
         /// <summary>

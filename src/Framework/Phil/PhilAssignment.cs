@@ -4,7 +4,6 @@ namespace PHP.ControlFlow.Framework.Phil {
     using PHP.Core;
     using PHP.ControlFlow.Framework.TypeAnalysis;
     using PHP.ControlFlow.Framework.Tables;
-    using ITypesSnapshot = PHP.ControlFlow.Analyses.TypeAnalysis.ITypesDataFlow;
     using PHP.ControlFlow.Framework.AST;
 
     /// <summary>
@@ -19,8 +18,8 @@ namespace PHP.ControlFlow.Framework.Phil {
         }
         public Expression AssignExpression { get; private set; }
 
-        public abstract PHP.Core.AST.VariableUse LValue { get; }
-        public virtual PHP.Core.AST.ListEx LValueList { get { return null; } }
+        public abstract VariableUse LValue { get; }
+        public virtual ListEx LValueList { get { return null; } }
         /// <summary>
         /// Prefers the list target, so for foreach with list(...) the list is returned rather than
         /// a variable.

@@ -8,11 +8,11 @@ namespace PHP.ControlFlow.Framework.Phil
     /// </summary>
     public static class PhilAstAnnotations
     {
-        private static readonly object varUseConstructInfoKey = new object();
+        private static readonly object varLikeConstructInfoKey = new object();
 
         public static VarLikeConstructInfo GetVarLikeConstructInfo(this VarLikeConstructUse x)
         {
-            return (VarLikeConstructInfo)x.Properties.GetProperty(PhilAstAnnotations.varUseConstructInfoKey);
+            return (VarLikeConstructInfo)x.Properties.GetProperty(PhilAstAnnotations.varLikeConstructInfoKey);
         }
 
         /// <summary>
@@ -24,17 +24,17 @@ namespace PHP.ControlFlow.Framework.Phil
             // For a ListEx, this returns the ListExInfo stored by SetICanBeAssignedTo. For other
             // expressions the cast succeeds only if the stored object implements
             // ICanBeAssignedInfo.
-            return (ICanBeAssignedInfo)e.Properties.GetProperty(PhilAstAnnotations.varUseConstructInfoKey);
+            return (ICanBeAssignedInfo)e.Properties.GetProperty(PhilAstAnnotations.varLikeConstructInfoKey);
         }
 
-        internal static void SetVarUseConstructInfo(this VarLikeConstructUse x, VarLikeConstructInfo info)
+        internal static void SetVarLikeConstructInfo(this VarLikeConstructUse x, VarLikeConstructInfo info)
         {
-            x.Properties.SetProperty(varUseConstructInfoKey, info);
+            x.Properties.SetProperty(varLikeConstructInfoKey, info);
         }
 
         internal static void SetICanBeAssignedTo(this ListEx listEx, ICanBeAssignedInfo info)
         {
-            listEx.Properties.SetProperty(varUseConstructInfoKey, info);
+            listEx.Properties.SetProperty(varLikeConstructInfoKey, info);
         }
     }
 }

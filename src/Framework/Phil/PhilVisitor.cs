@@ -778,9 +778,9 @@ namespace PHP.ControlFlow.Framework.Phil
         {
             // The list info is created and stored on the node before the overload runs, so later
             // lookups can find it.
-            ListExInfo iCanBeAssignedTo = ListExInfo.Create(x);
-            PhilAstAnnotations.SetICanBeAssignedTo(x, iCanBeAssignedTo);
-            VisitListEx(x,iCanBeAssignedTo);
+            ListExInfo listExInfo = ListExInfo.Create(x);
+            PhilAstAnnotations.SetICanBeAssignedTo(x, listExInfo);
+            VisitListEx(x,listExInfo);
         }
 
         protected virtual void VisitEmptyEx(EmptyEx x)

@@ -54,7 +54,7 @@ namespace PHP.ControlFlow.Framework.Phil
             RoutineReference routineReference = new RoutineReference(routineInfo, false);
             // Every argument is wrapped as a by-value ActualParam. Whether it can be modified is
             // decided by routineInfo, not by the wrapper.
-            VisitRoutineCall(callAstElement, ToFormalParams(parameters), GetVarLikeConstructInfos(parameters), routineReference , new FunctionCallVarLikeConstructInfo(routineReference, null));
+            VisitRoutineCall(callAstElement, ToActualParams(parameters), GetVarLikeConstructInfos(parameters), routineReference , new FunctionCallVarLikeConstructInfo(routineReference, null));
         }
 
         protected virtual void VisitAssignment(Expression assignElement, Expression lvalue, ICanBeAssignedInfo lvalueInfo, Expression rvalue, bool isRefAssign)
@@ -185,8 +185,7 @@ namespace PHP.ControlFlow.Framework.Phil
             if(directTypeRef == null)
                 return ExTypeInfo.GetTypeInfo(PhpTypeCode.Object);                        
 
-            var name = typeRef.GenericQualifiedName;
-            var qName = name.QualifiedName;
+            var qName = typeRef.GenericQualifiedName.QualifiedName;
 
             if (qName.IsSelfClassName) {
                 // self names exactly the current class, so the subclass flag is removed. static
@@ -194,7 +193,7 @@ namespace PHP.ControlFlow.Framework.Phil
                 return RoutineContext.RoutineTypesInfo.ThisVariableType.RemoveIncludeSubclassesFlag();
             }
 
-            if (typeRef.GenericQualifiedName.QualifiedName.IsStaticClassName) {
+            if (qName.IsStaticClassName) {
                 return RoutineContext.RoutineTypesInfo.ThisVariableType;
             }
 
@@ -204,7 +203,7 @@ namespace PHP.ControlFlow.Framework.Phil
         protected override void VisitInstanceOfEx(InstanceOfEx x)
         {
             // Only the tested expression becomes an argument; the class operand is not passed.
-            VisitIntrinsicRoutineCall(x, IntrinsicFunctions.InstanceOfFunction, new[] { (Expression)x.Expression });
+            VisitIntrinsicRoutineCall(x, IntrinsicFunctions.InstanceOfFunction, x.Expression);
         }
 
         protected override void VisitIssetEx(IssetEx x)
@@ -214,9 +213,7 @@ namespace PHP.ControlFlow.Framework.Phil
 
         protected override void VisitConcatEx(ConcatEx x)
         {
-            var convertedTreeToIntrinsicCalls = x.Expressions.ToArray();
-
-            VisitIntrinsicRoutineCall(x, IntrinsicFunctions.ConcatExprFunction, convertedTreeToIntrinsicCalls);
+            VisitIntrinsicRoutineCall(x, IntrinsicFunctions.ConcatExprFunction, x.Expressions.ToArray());
         }
 
         protected override void VisitStringLiteralDereferenceEx(StringLiteralDereferenceEx x)
@@ -299,7 +296,7 @@ namespace PHP.ControlFlow.Framework.Phil
         /// <summary>
         /// Each expression keeps its own span and is marked as not passed by reference.
         /// </summary>
-        private static List<ActualParam> ToFormalParams(params Expression[] exprs)
+        private static List<ActualParam> ToActualParams(params Expression[] exprs)
         {
             var result = new List<ActualParam>(exprs.Length);
             foreach (var item in exprs)
@@ -311,11 +308,11 @@ namespace PHP.ControlFlow.Framework.Phil
 
         private VarLikeConstructInfo[] GetVarLikeConstructInfos(params Expression[] exprs) {
             var result = new VarLikeConstructInfo[exprs.Length];
-            int covnertedParams = 0;
+            int index = 0;
             foreach (Expression expr in exprs) {
                 // Unlike AnnotateAndVisitRoutineCall, every expression is looked up, not only
                 // variable-like ones.
-                result[covnertedParams++] = GetVarLikeConstructInfo(expr);
+                result[index++] = GetVarLikeConstructInfo(expr);
             }
 
             return result;

@@ -19,15 +19,15 @@ namespace PHP.ControlFlow.Framework.Phil
 	{
 		#region Construction
 
-		private DirectVarUse globarVarDirUse;
+		private DirectVarUse globalVarUse;
 
 		/// <summary>
 		/// Creates a new instance of <see cref="GlobalVarUseInfo"/>.
 		/// </summary>
-		/// <param name="globarVarDirUse">A global variable use.</param>
-		public GlobalVarUseInfo(DirectVarUse globarVarDirUse)
+		/// <param name="globalVarUse">A global variable use.</param>
+		public GlobalVarUseInfo(DirectVarUse globalVarUse)
 		{
-			this.globarVarDirUse = globarVarDirUse;
+			this.globalVarUse = globalVarUse;
 		}
 
 		#endregion
@@ -35,7 +35,7 @@ namespace PHP.ControlFlow.Framework.Phil
 		/// <summary>
 		/// Gets the <see cref="DirectVarUse"/>.
 		/// </summary>
-		public override VarLikeConstructUse AstElement { get { return globarVarDirUse; } }
+		public override VarLikeConstructUse AstElement { get { return globalVarUse; } }
 
 		/// <summary>
 		/// Gets <see cref="IGlobalVarInfo"/> that is associated with the identifier in global variable use.
@@ -51,7 +51,7 @@ namespace PHP.ControlFlow.Framework.Phil
 		{
             // Data-flow facts for this routine take precedence; the declared global type is used
             // only while the flow analysis has no type for the use yet.
-            var info = ctx.DataFlow.GetTypeInfo(globarVarDirUse, ctx.RoutineContext, false);
+            var info = ctx.DataFlow.GetTypeInfo(globalVarUse, ctx.RoutineContext, false);
             if (!info.IsUninitialized) return info;
 
 			// Without a loaded global, nothing is known, so the use is treated as any type rather
@@ -80,7 +80,7 @@ namespace PHP.ControlFlow.Framework.Phil
 		/// </summary>
 		public override IEnumerable<int> GetMustReferenceVars(StatementContext ctx, bool isRefAssignment) 
 		{
-			yield return globarVarDirUse.GetVarIndex(ctx.RoutineContext);
+			yield return globalVarUse.GetVarIndex(ctx.RoutineContext);
 		}
 
 		public override IEnumerable<int> GetMayReferenceVars(StatementContext ctx, bool isRefAssignment)
@@ -89,7 +89,7 @@ namespace PHP.ControlFlow.Framework.Phil
 			// aliased variable is affected.
 			if (isRefAssignment) yield break;
 			// For a plain write, every variable this slot currently points to may be changed too.
-			foreach (var index in ctx.RoutineContext.PointsTo(globarVarDirUse.GetVarIndex(ctx.RoutineContext)))
+			foreach (var index in ctx.RoutineContext.PointsTo(globalVarUse.GetVarIndex(ctx.RoutineContext)))
 				yield return index;
 		}
 
@@ -100,7 +100,7 @@ namespace PHP.ControlFlow.Framework.Phil
 		{
 			// Must run before the type getters and before assignment handling, or they fall back
 			// to any type.
-			GlobalVarInfo = ctx.TypeTables.GelGlobalVar(ctx.GetTablesContext(), globarVarDirUse.VarName);
+			GlobalVarInfo = ctx.TypeTables.GelGlobalVar(ctx.GetTablesContext(), globalVarUse.VarName);
 		}
 
         public override void HandleAssignment(Expression rvalue, ExTypeInfo rvalueType, StatementContext ctx, bool isRefAssignment)
@@ -112,19 +112,19 @@ namespace PHP.ControlFlow.Framework.Phil
             // Data flow can be absent here, unlike in the getter above, which dereferences it
             // unconditionally.
             if (ctx.DataFlow != null)
-                ctx.DataFlow.SetTypeInfo(globarVarDirUse, ctx.RoutineContext, rvalueType);
+                ctx.DataFlow.SetTypeInfo(globalVarUse, ctx.RoutineContext, rvalueType);
 
             if (GlobalVarInfo == null) return;
             
             // Only wrapped globals carry a per-file inferred type; other global infos are left
             // unchanged.
-            var globalVarInfo = GlobalVarInfo as GlobalVarInfoWrapper;
-            if (globalVarInfo == null) return;
+            var wrapper = GlobalVarInfo as GlobalVarInfoWrapper;
+            if (wrapper == null) return;
 
             // The assigned type is merged into what was inferred for this file, so the inferred
             // type only widens over successive assignments.
-            var inferredType = globalVarInfo.GlobalVarInfo.GetInferredTypeFor(ctx.File);
-            globalVarInfo.GlobalVarInfo.SetInferredType(ctx.File, inferredType.Merge(rvalueType, ctx.TypeInfoContext));
+            var inferredType = wrapper.GlobalVarInfo.GetInferredTypeFor(ctx.File);
+            wrapper.GlobalVarInfo.SetInferredType(ctx.File, inferredType.Merge(rvalueType, ctx.TypeInfoContext));
         }
 
 	}
@@ -314,7 +314,7 @@ namespace PHP.ControlFlow.Framework.Phil
 	public sealed class DirectFieldUseInfo : FieldUseInfo
 	{
 		/// <summary>
-		/// Creates a nes instance of <see cref="FieldUseInfo"/>.
+		/// Creates a new instance of <see cref="FieldUseInfo"/>.
 		/// </summary>
 		/// <param name="isMemberOf">The referenced item.</param>
 		/// <param name="fieldAccess">The translated item.</param>
@@ -438,7 +438,7 @@ namespace PHP.ControlFlow.Framework.Phil
 		{
             if (StdFieldInfo == null)
             {
-                log.WriteLine("StdField '{0}': GetExpectedTypeInfo requested although the LoadTypeInfo was probably not invoked.", fieldUse.PropertyName);
+                log.WriteLine("StdField '{0}': GetTypeInfo requested although the LoadTypeInfo was probably not invoked.", fieldUse.PropertyName);
                 return ExTypeInfo.AnyType;
             }
             else return StdFieldInfo.Type.GetTypeInfo(ctx.TypeInfoContext, ctx.TypeTables, true);
@@ -471,9 +471,8 @@ namespace PHP.ControlFlow.Framework.Phil
 		/// <param name="ctx">The current context.</param>
 		public override void LoadTypeInfo(StatementContext ctx, VarLikeConstructInfo.Settings settings, bool lValue)
 		{
-            // The type reference is read through the static field use base, and the owner type is
-            // resolved relative to the current self type.
-            ITypeInfo typeInfo = ctx.TypeTables.GetType(((StaticFieldUse)fieldUse).TypeRef, ctx.GetTablesContext().SelfType);
+            // The owner type is resolved relative to the current self type.
+            ITypeInfo typeInfo = ctx.TypeTables.GetType(fieldUse.TypeRef, ctx.GetTablesContext().SelfType);
             if (typeInfo == null) return;
 
             IFieldTypeInfo fieldInfo = typeInfo.GetField(ctx.GetTablesContext(), fieldUse.PropertyName);
@@ -495,9 +494,9 @@ namespace PHP.ControlFlow.Framework.Phil
 		private VarLikeConstructUse itemUse;
 		private bool isString;
 
-		public ArrayAccessUseInfo(VarLikeConstructInfo varLikeConstructInfo, Expression index, VarLikeConstructUse itemUse)
+		public ArrayAccessUseInfo(VarLikeConstructInfo array, Expression index, VarLikeConstructUse itemUse)
 		{
-			this.Array = varLikeConstructInfo;
+			this.Array = array;
 			this.Index = index;
 			this.itemUse = itemUse;
 		}
@@ -560,8 +559,7 @@ namespace PHP.ControlFlow.Framework.Phil
 			// string.
 			if (!arrType.IsOfType(PhpTypeCode.String))
 			{
-				var t = ExTypeInfo.GetTypeInfo(PhpTypeCode.PhpArray);
-				ArrayRoot.HandleAssignment(null, t, ctx, isRefAssignment);
+				ArrayRoot.HandleAssignment(null, ExTypeInfo.GetTypeInfo(PhpTypeCode.PhpArray), ctx, isRefAssignment);
 			}
 		}
 
@@ -708,7 +706,7 @@ namespace PHP.ControlFlow.Framework.Phil
 		}
 	}
 
-	#region Construction
+	#region Extensions
 
 	public static class VarLikeConstructInfoExtensions
 	{

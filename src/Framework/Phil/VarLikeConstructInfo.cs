@@ -106,14 +106,14 @@ namespace PHP.ControlFlow.Framework.Phil {
         /// An unresolved target never definitely names a variable.
         /// </summary>
         public override IEnumerable<int> GetMustReferenceVars(StatementContext ctx, bool isRefAssignment) {
-            return PHP.ControlFlow.Framework.Phil.VarLikeConstructInfo.EmptyIntArray;
+            return EmptyIntArray;
         }
 
         public override IEnumerable<int> GetMayReferenceVars(StatementContext ctx, bool isRefAssignment) {
             // A value assignment may reach any variable that can be pointed to; a reference
             // assignment only rebinds and changes none of them.
             if (isRefAssignment) {
-                return PHP.ControlFlow.Framework.Phil.VarLikeConstructInfo.EmptyIntArray;
+                return EmptyIntArray;
             
             } else {
                 return ctx.RoutineContext.CanBePointedTo();

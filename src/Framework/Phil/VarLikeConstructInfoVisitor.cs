@@ -19,23 +19,22 @@ namespace PHP.ControlFlow.Framework.Phil {
         }
 
         protected void AnnotateVarLikeConstruct(VarLikeConstructUse x, VarLikeConstructInfo info) {
-            x.SetVarUseConstructInfo(info);
+            x.SetVarLikeConstructInfo(info);
         }
 
         protected void AnnotateFunctionCall(VarLikeConstructUse x, RoutineReference routine) {
-            x.SetVarUseConstructInfo(new FunctionCallVarLikeConstructInfo(routine, x));
+            x.SetVarLikeConstructInfo(new FunctionCallVarLikeConstructInfo(routine, x));
         }
 
         protected void AnnotateArrayEx(ArrayEx x) {
-            x.SetVarUseConstructInfo(new ArrayExVarLikeConstructInfo(x));
+            x.SetVarLikeConstructInfo(new ArrayExVarLikeConstructInfo(x));
         }
 
         protected override void VisitDirectLocalVarUse(DirectVarUse x, VarUseContext ctx) {
             VarLikeConstructInfo info = null;
-            PHP.Core.VariableName varName = x.VarName;
             // The order matters: $this is checked first, then auto-globals, and only then the
             // routine's global set.
-            if (varName.IsThisVariableName) {
+            if (x.VarName.IsThisVariableName) {
                 info = new ThisVarInfo();
             } else if (x.VarName.IsAutoGlobal) {
                 info = new AutoGlobalVarInfo();
